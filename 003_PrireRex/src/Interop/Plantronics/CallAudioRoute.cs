@@ -1,0 +1,16 @@
+namespace Interop.Plantronics
+{
+    using System;
+    using System.Runtime.CompilerServices;
+    using System.Runtime.InteropServices;
+
+    [CompilerGenerated, TypeIdentifier("69ED1B66-6D98-4C42-858E-7D8CB2728AB7", "Interop.Plantronics.CallAudioRoute"), Guid("B012B82E-FAC9-4130-83B9-4792C266E39C")]
+    public enum CallAudioRoute
+    {
+        /// <summary>
+        /// Order sets the values: headset is 0, speaker is 1.
+        /// </summary>
+        AudioRoute_ToHeadset,
+        AudioRoute_ToSpeaker
+    }
+}
