@@ -2852,9 +2852,6 @@ namespace PrireRex.Amsip
             /* Copy those bytes into a managed array */
             byte[] array = new byte[len];
             Marshal.Copy(ptr, array, 0, len);
-            // The pointer is handed to Marshal.Release after the copy, so the caller must not use
-            // it again after this call.
-            Marshal.Release(ptr);
 
             /* Convert the managed array into a UTF8-encoded string */
             return System.Text.Encoding.UTF8.GetString(array);

@@ -1,4 +1,3 @@
-using IsLog;
 using System;
 
 namespace PrireRex.Amsip

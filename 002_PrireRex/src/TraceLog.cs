@@ -18,7 +18,9 @@ namespace PrireRex
         /// <summary>
         /// Takes the value 5 implicitly.
         /// </summary>
-        Info
+        Info,
+        Debug,
+        Warning
     }
 
     public enum ResultLogType

@@ -1,7 +1,7 @@
 using PrireRex.Phone;
 using System;
 using System.Collections.Generic;
-using PrireRex.Number.Spliter;
+using static PrireRex.Number.Spliter;
 
 namespace PrireRex.PBX
 {

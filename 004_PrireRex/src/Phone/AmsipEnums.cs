@@ -24,7 +24,12 @@ namespace PrireRex.Phone
         FAILURE_CONNECTION,
         UNDEFINED,
         SUBSCRIPTION,
-        UNREGISTER
+        UNREGISTER,
+        UNREGISTERED,
+        DEACTIVATED,
+        TIMED_OUT,
+        NOT_FOUND,
+        UNREGISTER_REQUESTED
     }
 
     /// <summary>
@@ -53,7 +58,9 @@ namespace PrireRex.Phone
         FORWARD,
         HOLD,
         CONFERENCE,
-        ERROR
+        ERROR,
+        MISSED,
+        STARTING
     }
 
     /// <summary>
@@ -80,7 +87,8 @@ namespace PrireRex.Phone
         SERVICE_UNAVAILABLE,
         ANSWERED_ELSEWERE,
         UNSUPPORTED_MEDIA_TYPE,
-        SERVER_ERROR
+        SERVER_ERROR,
+        MISSED
     }
 
     /// <summary>
@@ -117,7 +125,9 @@ namespace PrireRex.Phone
         INITIALIZE_PHASE_II,
         INITIALIZE_PHASE_III,
         REGISTER,
-        GENERAL_FAILURE
+        GENERAL_FAILURE,
+        REGISTERED,
+        UNREGISTERING
     }
 
 

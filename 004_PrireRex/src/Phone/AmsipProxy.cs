@@ -1,4 +1,4 @@
-using PrireRex.Number.Spliter;
+using static PrireRex.Number.Spliter;
 using PrireRex.PBX;
 using System;
 using System.Collections.Generic;

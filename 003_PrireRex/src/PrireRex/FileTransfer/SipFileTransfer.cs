@@ -1,5 +1,4 @@
 using PrireRex.Amsip;
-using PrireRex.Log;
 using PrireRex.Number;
 using PrireRex.Phone;
 using System;
@@ -103,7 +102,7 @@ namespace PrireRex.FileTransfer
             am_fileinfo fi = new am_fileinfo();
             int res = SipUA.SessionFileInfo(Cid, Did, ref fi);
 
-            TraceLog.WriteLine(LogMessageType.DEBUG, "File Info {0}, {1}, {2}, received_bytes: {3}, sent_bytes: {4}, file_size: {5}", res.ToString(), Cid.ToString(), Did.ToString(), fi.bytes_received.ToString(), fi.bytes_sent.ToString(), fi.file_size.ToString());
+            TraceLog.WriteLine(LogMessageType.Debug, "File Info {0}, {1}, {2}, received_bytes: {3}, sent_bytes: {4}, file_size: {5}", res.ToString(), Cid.ToString(), Did.ToString(), fi.bytes_received.ToString(), fi.bytes_sent.ToString(), fi.file_size.ToString());
             // Progress is measured on received bytes unless this side is sending, then on sent
             // bytes; the result is clamped to 0..100.
             int percent = Calculate(fi.file_size, fi.bytes_received);
@@ -243,7 +242,7 @@ namespace PrireRex.FileTransfer
 
             am_fileinfo fi = new am_fileinfo();
             int res = SipUA.SessionFileInfo(Cid, Did, ref fi);
-            TraceLog.WriteLine(LogMessageType.DEBUG, "File Info {0}, {1}, {2}, received_bytes: {3}, sent_bytes: {4}, file_size: {5}", res.ToString(), Cid.ToString(), Did.ToString(), fi.bytes_received.ToString(), fi.bytes_sent.ToString(), fi.file_size.ToString());
+            TraceLog.WriteLine(LogMessageType.Debug, "File Info {0}, {1}, {2}, received_bytes: {3}, sent_bytes: {4}, file_size: {5}", res.ToString(), Cid.ToString(), Did.ToString(), fi.bytes_received.ToString(), fi.bytes_sent.ToString(), fi.file_size.ToString());
             int percent = Calculate(fi.file_size, fi.bytes_received);
             if (Direction == DirectionType.outgoing)
             {

@@ -12,7 +12,7 @@ namespace PrireRex.Phone
     {
         private static List<Call> _callList = new List<Call>();
         private static System.Collections.ArrayList _incCalls = new System.Collections.ArrayList();
-        public static DefaultCallType DefaultCallType = DefaultCallType.Voice;
+        public static DefaultCallType DefaultCallType = DefaultCallType.AUDIO;
 
         public delegate void CallNewHandler(Call call, bool reinvite);
 
@@ -203,9 +203,9 @@ namespace PrireRex.Phone
             }
 
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, Call_Direction.Incoming, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, Call_Direction.INCOMING, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
 
-            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.none);
+            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.NONE);
         }
 
         static void WrapperInstance_OnCallClose(int id, Call_FailureReason failureReason)
@@ -214,17 +214,17 @@ namespace PrireRex.Phone
             if (call == null)
                 return;
             if (call.IsRec) RecordingStop(call.Cid, false);
-            Call_State state = Call_State.CLOSED;
+            Call_State state = Call_State.DISCONNECTED;
             // A missed call is reported to OnCallInfo as MISSED, but OnCallStatus still gets
             // CLOSED, with the reason telling them apart.
-            if (failureReason == Call_FailureReason.missed)
+            if (failureReason == Call_FailureReason.MISSED)
                 state = Call_State.MISSED;
             if (OnCallInfo != null)
                 OnCallInfo(call.UUID, call.Direction, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
             // The call is taken out of the list before ChangeState, so the sound check there does
             // not count it.
             removeCall(id);
-            ChangeState(id, call.UUID, call.LocalPart, false, call.Direction, Call_State.CLOSED, failureReason);
+            ChangeState(id, call.UUID, call.LocalPart, false, call.Direction, Call_State.DISCONNECTED, failureReason);
 
             // Ending the sounds here covers a hangup from the remote side; Hangup does the same
             // for local ones.
@@ -244,9 +244,9 @@ namespace PrireRex.Phone
             call.State = state;
 
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, Call_Direction.Outgoing, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, Call_Direction.OUTGOING, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
 
-            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.none);
+            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.NONE);
         }
 
         static void WrapperInstance_OnCallProceeding(int id, Call_State state, string localPart)
@@ -259,9 +259,9 @@ namespace PrireRex.Phone
             call.LocalPart = localPart;
 
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, Call_Direction.Outgoing, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, Call_Direction.OUTGOING, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
 
-            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.none);
+            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.NONE);
         }
 
         static void WrapperInstance_OnCallRinging(int id, Call_State state, bool hasMedia, string localPart)
@@ -275,9 +275,9 @@ namespace PrireRex.Phone
             call.LocalPart = localPart;
 
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, Call_Direction.Outgoing, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, Call_Direction.OUTGOING, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
 
-            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.none, hasMedia);
+            ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.NONE, hasMedia);
         }
 
         #region invite
@@ -315,18 +315,18 @@ namespace PrireRex.Phone
 
             AmsipHid.CallIncomming();
 
-            call = new Call(cid, did, tid, remotePart, localPart, video, state, Call_Direction.Incoming);
+            call = new Call(cid, did, tid, remotePart, localPart, video, state, Call_Direction.INCOMING);
             _callList.Add(call);
             if (OnCallOpenCalls != null)
                 OnCallOpenCalls(_callList.Count);
             _incCalls.Add(call);
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, Call_Direction.Incoming, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, Call_Direction.INCOMING, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
 
             if (OnCallNew != null)
                 OnCallNew(call, false);
 
-            ChangeState(cid, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.none);
+            ChangeState(cid, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.NONE);
         }
 
         #endregion
@@ -359,7 +359,7 @@ namespace PrireRex.Phone
             if ((isHold != null) && (OnCallHoldRemote != null))
                 OnCallHoldRemote(call, isHold.Value);
 
-            ChangeState(cid, call.UUID, call.LocalPart, isVideo, call.Direction, state, Call_FailureReason.none);
+            ChangeState(cid, call.UUID, call.LocalPart, isVideo, call.Direction, state, Call_FailureReason.NONE);
         }
 
         static void AmsipPhone_OnCallActive(int id)
@@ -417,7 +417,7 @@ namespace PrireRex.Phone
                 return false;
 
             if (OnCallStatus != null)
-                OnCallStatus(call.Cid, call.UUID, call.IsVideo, call.Direction, call.State, call.IsMedia, infos, Call_FailureReason.none, call.LocalPart);
+                OnCallStatus(call.Cid, call.UUID, call.IsVideo, call.Direction, call.State, call.IsMedia, infos, Call_FailureReason.NONE, call.LocalPart);
 
             return true;
         }
@@ -643,7 +643,7 @@ namespace PrireRex.Phone
         public static Call InitiateCall(bool video, string addressToDial)
         {
             // The Video default overrides the video argument even when the caller asked for audio.
-            if (DefaultCallType == DefaultCallType.Video) video = true;
+            if (DefaultCallType == DefaultCallType.VIDEO) video = true;
 
             // Addresses containing "pickup" are dialled as given, without number qualification.
             bool resolved = addressToDial.Contains("pickup");
@@ -707,7 +707,7 @@ namespace PrireRex.Phone
             // A negative ID means the SIP stack did not start the session; sounds and headset
             // state started above are left as they are.
             if (cid < 0) return null;
-            Call call = new Call(cid, -1, -1, remotePart, "", video, Call_Direction.Outgoing);
+            Call call = new Call(cid, -1, -1, remotePart, "", video, Call_Direction.OUTGOING);
             if (DefaultCallType == DefaultCallType.CTI)
                 call.IsCTI = true;
             _callList.Add(call);
@@ -718,7 +718,7 @@ namespace PrireRex.Phone
             holdAllConnectedCalls(call, true);
 
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, Call_Direction.Outgoing, Call_State.STARTING, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, Call_Direction.OUTGOING, Call_State.STARTING, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
 
             return call;
         }
@@ -777,9 +777,9 @@ namespace PrireRex.Phone
             // optionally held first. Any other state fails.
             switch (call.State)
             {
-                case Call_State.OFFERING:
+                case Call_State.ALERTING:
                 case Call_State.RINGING:
-                    AmsipSound.UpdateRinger(Call_State.CLOSED, Call_Direction.Incoming, false);
+                    AmsipSound.UpdateRinger(Call_State.DISCONNECTED, Call_Direction.INCOMING, false);
                     return AmsipPhone.Redirect(call.Tid, call.Did, remotePart);
                 case Call_State.CONNECTED:
                     if (holdBeforeTransfer)
@@ -806,9 +806,9 @@ namespace PrireRex.Phone
 
             switch (call.State)
             {
-                case Call_State.OFFERING:
+                case Call_State.ALERTING:
                 case Call_State.RINGING:
-                    AmsipSound.UpdateRinger(Call_State.CLOSED, Call_Direction.Incoming, false);
+                    AmsipSound.UpdateRinger(Call_State.DISCONNECTED, Call_Direction.INCOMING, false);
                     return AmsipPhone.Redirect(call.Tid, call.Did, remotePart);
                 case Call_State.CONNECTED:
                     if (holdBeforeTransfer)
@@ -867,17 +867,17 @@ namespace PrireRex.Phone
             }
 
             // Reject incoming call
-            if (call.State == Call_State.OFFERING)
+            if (call.State == Call_State.ALERTING)
                 SipUA.SessionAnswer(call.Tid, call.Did, AmsipPhone.PBXCodeInt("RejectCode"), 0);
             else
                 SipUA.SessionStop(call.Cid, call.Did, 200);
 
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, call.Direction, Call_State.CLOSED, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, call.Direction, Call_State.DISCONNECTED, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
             // The call is taken out of the list before ChangeState so the ringer sees the right
             // count.
             removeCall(call.Cid);
-            ChangeState(call.Cid, call.UUID, call.LocalPart, call.IsVideo, call.Direction, Call_State.CLOSED, Call_FailureReason.none);
+            ChangeState(call.Cid, call.UUID, call.LocalPart, call.IsVideo, call.Direction, Call_State.DISCONNECTED, Call_FailureReason.NONE);
             return true;
         }
 
@@ -885,7 +885,7 @@ namespace PrireRex.Phone
         {
             foreach (Call call in _callList)
             {
-                if (call.State == Call_State.CONNECTED || call.State == Call_State.OFFERING)
+                if (call.State == Call_State.CONNECTED || call.State == Call_State.ALERTING)
                 {
                     if (!call.IsHold)
                         return Hangup(call.Cid);
@@ -1121,7 +1121,7 @@ namespace PrireRex.Phone
                 // An ID of -1 takes the first incoming call still being offered. The method
                 // returns straight after Remove, so the foreach never reads on after the list has
                 // changed.
-                if (id == -1 && call1.State == Call_State.OFFERING)
+                if (id == -1 && call1.State == Call_State.ALERTING)
                 {
                     _incCalls.Remove(call1);
                     return call1;
@@ -1140,7 +1140,7 @@ namespace PrireRex.Phone
             Call call = _callList.Find(c => (c.Cid == id));
             if (call == null)
                 return false;
-            call.State = Call_State.CLOSED;
+            call.State = Call_State.DISCONNECTED;
             // Always true after the Find above; the real result is that of Remove.
             if (!_callList.Contains(call))
                 return false;
@@ -1253,12 +1253,12 @@ namespace PrireRex.Phone
 
         private static int getConnectedAlertingRingingCallsCount(int expectedCid)
         {
-            return _callList.FindAll(c => (c.Cid == expectedCid && (c.State == Call_State.CONNECTED || c.State == Call_State.OFFERING || c.State == Call_State.RINGING))).Count;
+            return _callList.FindAll(c => (c.Cid == expectedCid && (c.State == Call_State.CONNECTED || c.State == Call_State.ALERTING || c.State == Call_State.RINGING))).Count;
         }
 
         private static Call getAlertingCall()
         {
-            return _callList.Find(c => (c.State == Call_State.OFFERING));
+            return _callList.Find(c => (c.State == Call_State.ALERTING));
         }
 
         private static List<Call> getCurrentCallHidSpez()
@@ -1282,7 +1282,7 @@ namespace PrireRex.Phone
             if (call == null) return;
 
             // RFC2833 mode sends tones with the session call, any other mode with the RTP call.
-            if (AmsipPhone.DTMFMode == Call_DTMF_Type.RFC2833.ToString())
+            if (AmsipPhone.DTMFMode == Call_DTMF_Type.INBAND_RFC2833.ToString())
                 SipUA.SessionSendDtmf(call.Did, ch);
             else
                 SipUA.SessionSendRtpDtmf(call.Did, ch);

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using Interfaces;
 using PrireRex.Amsip;
 using PrireRex.Interfaces;
-using PrireRex.Number.Spliter;
+using static PrireRex.Number.Spliter;
 
 namespace PrireRex.Phone
 {
@@ -78,7 +78,7 @@ namespace PrireRex.Phone
             }
             catch (Exception e)
             {
-                TraceLog.WriteLine(LogMessageType.EXCEPTION, "AmsipChats.Init", Environment.StackTrace, e);
+                TraceLog.WriteLine(LogMessageType.Error, "AmsipChats.Init", Environment.StackTrace, e);
             }
         }
 
@@ -229,7 +229,7 @@ namespace PrireRex.Phone
             }
 
             if (OnChatInfo != null)
-                OnChatInfo(chat.UUID, direction, Call_State.ESTABLISHED, receiverAddress.SipUriUser, receiverAddress.DisplayName, CHAT_TYPE_T140);
+                OnChatInfo(chat.UUID, direction, Call_State.CONNECTED, receiverAddress.SipUriUser, receiverAddress.DisplayName, CHAT_TYPE_T140);
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace PrireRex.Phone
             chat.Did = did;
 
             if (OnChatInfo != null)
-                OnChatInfo(chat.UUID, Call_Direction.OUTGOUNG, Call_State.ESTABLISHED, receiverAddress.SipUriUser, receiverAddress.DisplayName, CHAT_TYPE_T140);
+                OnChatInfo(chat.UUID, Call_Direction.OUTGOING, Call_State.CONNECTED, receiverAddress.SipUriUser, receiverAddress.DisplayName, CHAT_TYPE_T140);
         }
 
         private static void AmsipWrapper_OnChatClose(string id, int cid, bool isNotAvailable, Call_Direction direction, Call_FailureReason failureReason)
@@ -269,7 +269,7 @@ namespace PrireRex.Phone
             if (OnChatClose != null)
                 OnChatClose(chat, direction, failureReason, CHAT_TYPE_T140);
             if (OnChatInfo != null)
-                OnChatInfo(chat.UUID, direction, Call_State.TERMINATED, receiverAddress.SipUriUser, receiverAddress.DisplayName, CHAT_TYPE_T140);
+                OnChatInfo(chat.UUID, direction, Call_State.DISCONNECTED, receiverAddress.SipUriUser, receiverAddress.DisplayName, CHAT_TYPE_T140);
         }
 
         /// <summary>

@@ -448,14 +448,14 @@ namespace PrireRex.Phone
       Console.WriteLine("Register State: " + rid + " " + regType.ToString() + " " + reason);
       switch (regType)
       {
-        case Register_Status.Free:
-          invoke_LiveStateChanged(Live_State.Initialized);
+        case Register_Status.RESET:
+          invoke_LiveStateChanged(Live_State.RESET);
           break;
-        case Register_Status.Initialized:
-          invoke_LiveStateChanged(Live_State.Registering);
+        case Register_Status.INITIALIZE_PHASE_I:
+          invoke_LiveStateChanged(Live_State.REGISTER);
           break;
-        case Register_Status.Registered:
-          invoke_LiveStateChanged(Live_State.Registered);
+        case Register_Status.SUCCESS:
+          invoke_LiveStateChanged(Live_State.REGISTERED);
           #region Module Init
           AmsipSound.Init();
           AmsipVideo.Init();
@@ -465,22 +465,22 @@ namespace PrireRex.Phone
           AmsipFileTransfer.Init();
           #endregion
           break;
-        case Register_Status.Unregistering:
-          invoke_LiveStateChanged(Live_State.Unregistering);
+        case Register_Status.UNREGISTER:
+          invoke_LiveStateChanged(Live_State.UNREGISTERING);
           break;
-        case Register_Status.Unauthorized:
+        case Register_Status.UNAUTHORIZED:
           break;
-        case Register_Status.Unregistered:
+        case Register_Status.UNREGISTERED:
           break;
-        case Register_Status.Deactivated:
+        case Register_Status.DEACTIVATED:
           break;
-        case Register_Status.TimedOut:
+        case Register_Status.TIMED_OUT:
           break;
-        case Register_Status.PassedInvalid:
+        case Register_Status.FAILURE_LOGIN:
           break;
-        case Register_Status.NotAHere:
+        case Register_Status.NOT_FOUND:
           break;
-        case Register_Status.NoNetwork:
+        case Register_Status.FAILURE_CONNECTION:
           break;
       }
       // Every state, including those with no live-state change, updates the per-account state.
@@ -685,7 +685,7 @@ namespace PrireRex.Phone
           account.Reason = reason;
 
           //CIS-2590
-          if (regType == Register_Status.Unregistered || regType == Register_Status.Deactivated)
+          if (regType == Register_Status.UNREGISTERED || regType == Register_Status.DEACTIVATED)
           {
             //no need for retry
             account.IsError = false;
@@ -693,7 +693,7 @@ namespace PrireRex.Phone
           else if (account.IsMainAccount && RegisterFailoverChangeProtocol)
           {
             //CIS-2560
-            if (regType == Register_Status.NoNetwork || regType == Register_Status.TimedOut)
+            if (regType == Register_Status.FAILURE_CONNECTION || regType == Register_Status.TIMED_OUT)
             {
               if (!account.IsRetrying)
               {
@@ -997,7 +997,7 @@ namespace PrireRex.Phone
           if (SipUA.OptionLoadPlugins(_amsipBasePath) < 0)
             throw new Exception("Cant set amsip plugin folder !");
 
-          WrapperInstance_OnRegister(-1, Register_Status.Initialized, string.Empty);
+          WrapperInstance_OnRegister(-1, Register_Status.INITIALIZE_PHASE_I, string.Empty);
 
           if (!loadPBX())
             throw new Exception("C'ant load pbx file!");
@@ -1135,7 +1135,7 @@ namespace PrireRex.Phone
           if (item.IsDisabled == false)
           {
             // Each account is marked UnregisterRequested before the request goes out.
-            WrapperInstance_OnRegister(item.Rid, Register_Status.UnregisterRequested, string.Empty);
+            WrapperInstance_OnRegister(item.Rid, Register_Status.UNREGISTER_REQUESTED, string.Empty);
             _wrapperInstance.UnRegister(item.Rid);
           }
         }
@@ -1158,7 +1158,7 @@ namespace PrireRex.Phone
     {
       TraceLog.WriteLineInfo("Amsip dispose...");
 
-      WrapperInstance_OnRegister(-1, Register_Status.Free, string.Empty);
+      WrapperInstance_OnRegister(-1, Register_Status.RESET, string.Empty);
       AmsipFileTransfer.Dispose();
       AmsipPresence.Dispose();
       AmsipCalls.Dispose();
@@ -1392,7 +1392,7 @@ namespace PrireRex.Phone
           {
             if (IsError)
               return 10;
-            if (RegisterState == Register_Status.Unregistered || RegisterState == Register_Status.Deactivated)
+            if (RegisterState == Register_Status.UNREGISTERED || RegisterState == Register_Status.DEACTIVATED)
               return 12;
             return 11;
           }
@@ -1400,7 +1400,7 @@ namespace PrireRex.Phone
           {
             if (IsError)
               return 0;
-            if (RegisterState == Register_Status.Unregistered || RegisterState == Register_Status.Deactivated)
+            if (RegisterState == Register_Status.UNREGISTERED || RegisterState == Register_Status.DEACTIVATED)
               return 2;
             return 1;
           }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using PrireRex.Number.Spliter;
+using static PrireRex.Number.Spliter;
 
 namespace PrireRex.Phone
 {
@@ -53,8 +53,8 @@ namespace PrireRex.Phone
                 if (info.IsMainAccount)
                     switch (info.RegisterState)
                     {
-                        case Register_Status.REGISTERED:
-                        case Register_Status.REGISTERED_CONNECTED:
+                        case Register_Status.SUCCESS:
+                        case Register_Status.SUCCESS_FULL_VERSION:
                             if (_presenceStatus == Own_Presence_Status.ONLINE)
                                 return;
                             _presenceStatus = Own_Presence_Status.ONLINE;
@@ -105,11 +105,11 @@ namespace PrireRex.Phone
                 return;
             if (doNotDisturb.Enabled)
             {
-                if (_presenceStatus == Own_Presence_Status.DO_NOT_DISTURB)
+                if (_presenceStatus == Own_Presence_Status.DND)
                     return;
-                _presenceStatus = Own_Presence_Status.DO_NOT_DISTURB;
+                _presenceStatus = Own_Presence_Status.DND;
                 if (OnChangeOwnStatus != null)
-                    OnChangeOwnStatus(Own_Presence_Status.DO_NOT_DISTURB);
+                    OnChangeOwnStatus(Own_Presence_Status.DND);
             }
             else
             {

@@ -1,4 +1,4 @@
-using PrireRex.Number.Spliter;
+using static PrireRex.Number.Spliter;
 using Interfaces;
 using System;
 using System.Collections.Concurrent;
@@ -237,7 +237,7 @@ namespace PrireRex.Phone
         {
             switch (state)
             {
-                case Call_State.INCOMING:
+                case Call_State.ALERTING:
                     // With a call already connected, the incoming ring is played as a signal over
                     // the playback device in Ring, not as the ringer melody.
                     if (AmsipCalls.GetConnectedCallsCount() >= 1)
@@ -249,7 +249,7 @@ namespace PrireRex.Phone
                         Ring(RingType.RingInSecond);
                     }
                     break;
-                case Call_State.OUTGOING:
+                case Call_State.RINGING:
                     if (!hasMedia)
                     {
                         Ring(RingType.RingOut);
@@ -263,11 +263,11 @@ namespace PrireRex.Phone
                     Ring(RingType.RingOutStop);
                     Ring(RingType.RingInStop);
                     break;
-                case Call_State.CALL_END:
+                case Call_State.DISCONNECTED:
                     Ring(RingType.RingOutStop);
                     Ring(RingType.RingInStop);
                     break;
-                case Call_State.NONE:
+                case Call_State.UNKNOWN:
                     break;
             }
         }
@@ -731,7 +731,7 @@ namespace PrireRex.Phone
         }
         private static void Mute(int deviceID, AMSIP_DEVICE_TYPE type)
         {
-            if (type == AMSIP_DEVICE_TYPE.TYPE_INPUT)
+            if (type == AMSIP_DEVICE_TYPE.INPUT)
             {
                 PrireRex.Amsip.SipUA.OptionSetMuteInSoundCard(deviceID, 1);
             }

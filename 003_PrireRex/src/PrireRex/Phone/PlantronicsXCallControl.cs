@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Interop.Plantronics;
 using PrireRex.Amsip;
-using PrireRex.Amsip.API;
 using PrireRex.FileTransfer;
-using PrireRex.Log;
 using PrireRex.Interfaces;
 
 namespace PrireRex.Phone
