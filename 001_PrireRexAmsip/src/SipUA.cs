@@ -2826,9 +2826,9 @@ namespace PrireRex.Amsip
             if (string.IsNullOrEmpty(text))
                 return IntPtr.Zero;
 
-            // The text is handed over as UTF-8 bytes. The native functions take char pointers, and
-            // a .NET string is UTF-16.
-            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            // The text is handed over as zero-terminated UTF-8 bytes. The native functions take char
+            // pointers, and a .NET string is UTF-16.
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text + "\0");
             // The byte array is pinned so the garbage collector cannot move it while native code
             // reads through the returned address. The handle itself is not returned to the caller.
             var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);

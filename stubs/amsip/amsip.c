@@ -880,7 +880,7 @@ int am_message_release_bodyinfo(am_bodyinfo_t *b)
     return 0;
 }
 
-int am_message_add_header_to_uri(const char *uri, const char *name, const char *val, char *dest, size_t size)
+int am_message_add_header_to_uri(const char *uri, const char *name, const char *val, char *dest, unsigned size)
 {
     char plain[1024], esc[1024];
     const char *u = s(uri), *lt = strchr(u, '<');

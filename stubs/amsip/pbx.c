@@ -39,6 +39,16 @@ static pcall_t pcalls[256];
 static char voicemail[32];
 static int sock, sip_port;
 
+/* A new INVITE is routed a moment after its "100 Trying" went out, as over a real network. */
+static struct { msg_t *m, *invite; struct sockaddr_in to, callee; long long due; } trying[64];
+
+static long long now_ms(void)
+{
+    struct timespec ts;
+    clock_gettime(CLOCK_MONOTONIC, &ts);
+    return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
+}
+
 static account_t *account(const char *num)
 {
     for (int i = 0; i < nacc; i++)
@@ -237,7 +247,14 @@ static void forward(msg_t *m, const struct sockaddr_in *from)
         pc = pcall_new(callid);
         addr_user(msg_get(m, "From", 0), pc->a, sizeof pc->a);
         snprintf(pc->b, sizeof pc->b, "%s", user);
-        respond(m, from, 100, NULL, NULL);
+        for (int i = 0; i < 64; i++)
+            if (!trying[i].m) {
+                trying[i].m = msg_response(m, 100);
+                trying[i].to = *from;
+                trying[i].callee = a->addr;
+                trying[i].due = now_ms() + 15;
+                break;
+            }
     } else if (pc && (strcmp(m->method, "BYE") == 0 || strcmp(m->method, "CANCEL") == 0)) {
         if (pc->up) {
             account_t *x = account(pc->a), *y = account(pc->b);
@@ -255,6 +272,11 @@ static void forward(msg_t *m, const struct sockaddr_in *from)
         m->hv[0] = strdup(via);
         m->nh++;
     }
+    for (int i = 0; i < 64; i++)
+        if (trying[i].m && !trying[i].invite && strcmp(msg_get(trying[i].m, "Call-ID", 0), callid) == 0) {
+            trying[i].invite = msg_dup(m);
+            return;
+        }
     send_to(&a->addr, m);
 }
 
@@ -451,7 +473,17 @@ int main(int argc, char **argv)
     fflush(stdout);
     for (;;) {
         struct pollfd pf[2] = { { sock, POLLIN, 0 }, { hs, POLLIN, 0 } };
-        if (poll(pf, 2, -1) <= 0)
+        int ready = poll(pf, 2, 10);
+        for (int i = 0; i < 64; i++)
+            if (trying[i].m && trying[i].due <= now_ms()) {
+                send_to(&trying[i].to, trying[i].m);
+                if (trying[i].invite)
+                    send_to(&trying[i].callee, trying[i].invite);
+                msg_free(trying[i].m);
+                msg_free(trying[i].invite);
+                trying[i].m = trying[i].invite = NULL;
+            }
+        if (ready <= 0)
             continue;
         if (pf[1].revents & POLLIN)
             on_http(hs);

@@ -37,6 +37,7 @@ namespace PrireRex.Phone
     public static string ProvisioningDialOutRulesXml = string.Empty;
     private static bool _isSubscriptionEnabled = true;
     private static bool isDisposed = false;
+    private static bool _isModulesInitialized = false;
 
     private static string _settingsBasePath = string.Empty;
     private static string _amsipBasePath = string.Empty;
@@ -439,9 +440,8 @@ namespace PrireRex.Phone
     }
 
     /// <summary>
-    /// Translates registration states into live states. Only Registered initialises the media,
-    /// call, chat, presence and file-transfer modules, so these run again on every successful
-    /// registration.
+    /// Translates registration states into live states. The first successful registration after
+    /// an init initialises the media, call, chat, presence and file-transfer modules.
     /// </summary>
     private static void begin_WrapperInstance_OnRegister(int rid, Register_Status regType, string reason)
     {
@@ -457,6 +457,9 @@ namespace PrireRex.Phone
         case Register_Status.SUCCESS:
           invoke_LiveStateChanged(Live_State.REGISTERED);
           #region Module Init
+          if (_isModulesInitialized)
+            break;
+          _isModulesInitialized = true;
           AmsipSound.Init();
           AmsipVideo.Init();
           AmsipCalls.Init();
@@ -669,7 +672,8 @@ namespace PrireRex.Phone
 
     /// <summary>
     /// rid -1 is used for stack-wide states and touches no account; the list is only re-published.
-    /// Any other state marks the account as an error, except Unregistered and Deactivated.
+    /// Any other state marks the account as an error, except the registered ones, Unregistered and
+    /// Deactivated.
     /// </summary>
     private static void invoke_AccountStateChanged(int rid, Register_Status regType, string reason)
     {
@@ -685,7 +689,8 @@ namespace PrireRex.Phone
           account.Reason = reason;
 
           //CIS-2590
-          if (regType == Register_Status.UNREGISTERED || regType == Register_Status.DEACTIVATED)
+          if (regType == Register_Status.UNREGISTERED || regType == Register_Status.DEACTIVATED ||
+              regType == Register_Status.SUCCESS || regType == Register_Status.SUCCESS_FULL_VERSION)
           {
             //no need for retry
             account.IsError = false;
@@ -1159,6 +1164,7 @@ namespace PrireRex.Phone
       TraceLog.WriteLineInfo("Amsip dispose...");
 
       WrapperInstance_OnRegister(-1, Register_Status.RESET, string.Empty);
+      _isModulesInitialized = false;
       AmsipFileTransfer.Dispose();
       AmsipPresence.Dispose();
       AmsipCalls.Dispose();

@@ -1,0 +1,144 @@
+using PrireRex.Phone;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace PrireRex.Example
+{
+    /// <summary>
+    /// A console phone: one account from the arguments, each typed command one library call, and
+    /// every event the library raises printed on a line of its own.
+    /// usage: PhoneExample.exe number password [registrar] [display name]
+    /// </summary>
+    public static class Program
+    {
+        private static readonly object _print = new object();
+
+        private static void Print(string text)
+        {
+            lock (_print)
+                Console.WriteLine(text);
+        }
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("usage: PhoneExample.exe number password [registrar] [display name]");
+                return 2;
+            }
+            string number = args[0];
+            string registrar = args.Length > 2 ? args[2] : "127.0.0.1:5960";
+            string displayName = args.Length > 3 ? args[3] : number;
+
+            AmsipPhone.MaxAudioCalls = 4;
+            AmsipPhone.DTMFMode = Call_DTMF_Type.INBAND_RFC2833.ToString();
+            AmsipPhone.Voicemail = "800";
+            AmsipPhone.HoldBeforeTransfer = false;
+            AmsipSound.SetRecordingDevice(string.Empty);
+            AmsipSound.SetPlaybackDevice(string.Empty);
+            AmsipSound.SetRingerDevice(string.Empty);
+            Subscribe();
+
+            string settings = Path.Combine(Path.GetTempPath(), "prirerex-phone-" + number);
+            Directory.CreateDirectory(settings);
+            var features = new List<FeatureCode> { new FeatureCode("main", "dnd", "*446", "#446") };
+            var account = new AmsipPhone.AccountInfo("main", true, displayName, number, args[1], number, registrar, "", "", "", 3600, features, "800");
+            AmsipPhone.ChangeAccountList(new List<AmsipPhone.AccountInfo> { account });
+            AmsipPhone.Init(settings, AppDomain.CurrentDomain.BaseDirectory);
+            AmsipPhone.Register();
+            AmsipPhone.AskForEvents();
+            AmsipHid.Init();
+            Print("ready: type help for the commands");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string[] word = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (word.Length == 0)
+                    continue;
+                if (word[0] == "quit")
+                    break;
+                try
+                {
+                    Print("> " + word[0] + ": " + Run(word));
+                }
+                catch (Exception ex)
+                {
+                    Print("> " + word[0] + " failed: " + ex.Message);
+                }
+            }
+            AmsipPhone.Dispose();
+            System.Threading.Thread.Sleep(1000);
+            return 0;
+        }
+
+        private static int Id(string[] word, int index)
+        {
+            return int.Parse(word[index]);
+        }
+
+        private static object Run(string[] word)
+        {
+            switch (word[0])
+            {
+                case "call": return AmsipCalls.InitiateCall(false, word[1])?.Cid;
+                case "answer": return word.Length > 1 ? AmsipCalls.Accept(false, Id(word, 1), true) : AmsipCalls.AcceptLatestIncomingCall();
+                case "hangup": return AmsipCalls.Hangup(Id(word, 1));
+                case "hold": return AmsipCalls.Hold(Id(word, 1), true, false);
+                case "unhold": return AmsipCalls.Hold(Id(word, 1), false, true);
+                case "holdfirst": return AmsipCalls.HoldFirst(word.Length < 2 || word[1] != "off");
+                case "conference": return AmsipCalls.Conference(Id(word, 1));
+                case "conferencehold": return AmsipCalls.HoldAllInConference(word.Length < 2 || word[1] != "off");
+                case "forward": return AmsipCalls.Forward(Id(word, 1), word[2], AmsipPhone.HoldBeforeTransfer);
+                case "transfer": return AmsipCalls.Refered(Id(word, 1), Id(word, 2));
+                case "tovoicemail": return AmsipCalls.ReferedToVoice(Id(word, 1));
+                case "mute": AmsipCalls.Mute(Id(word, 1)); return true;
+                case "unmute": AmsipCalls.Unmute(Id(word, 1)); return true;
+                case "dtmf":
+                    foreach (char digit in word[2])
+                        AmsipCalls.SendDtmf(Id(word, 1), digit);
+                    return true;
+                case "rejectsecond": AmsipPhone.RejectSecondCall = word.Length < 2 || word[1] != "off"; return AmsipPhone.RejectSecondCall;
+                case "forwardsecond": AmsipPhone.ForwardSecondCallTo = word.Length > 1 ? word[1] : string.Empty; return AmsipPhone.ForwardSecondCallTo;
+                case "calls": return AmsipCalls.GetAllCallsCount() + " calls, " + AmsipCalls.GetConnectedCallsCount() + " connected";
+                case "register": AmsipPhone.Register(); return true;
+                case "unregister": AmsipPhone.Unregister(); return true;
+                case "accounts": return string.Join(", ", AmsipPhone.Accounts().Select(a => a.ID + " " + a.RegisterState + (a.IsError ? " error" : "")));
+                case "help":
+                    return "call N, answer [cid], hangup cid, hold cid, unhold cid, holdfirst [off], conference cid, conferencehold [off], " +
+                        "forward cid N, transfer cid cid, tovoicemail cid, mute cid, unmute cid, dtmf cid digits, rejectsecond [off], " +
+                        "forwardsecond [N], calls, register, unregister, accounts, quit";
+            }
+            return "unknown command";
+        }
+
+        private static void Subscribe()
+        {
+            AmsipPhone.OnLiveStateChanged += state => Print("event LiveState " + state);
+            AmsipPhone.OnError += ex => Print("event Error " + ex.Message);
+            AmsipPhone.OnRegistrarChanged += registrar => Print("event Registrar " + registrar);
+            AmsipPhone.OnMainAccountChanged += (list, name, number) => Print("event MainAccount " + name + " " + number);
+            AmsipPhone.OnAccountStateChanged += list =>
+            {
+                foreach (var account in list)
+                    Print("event AccountState " + account.ID + " " + account.RegisterState + (account.IsError ? " error" : "") + " " + account.Reason);
+            };
+            AmsipPhone.OnFeatureCodeChanged += (id, feature) => Print("event FeatureCodeChanged " + id + " " + feature.Name + " " + feature.IsOn);
+            AmsipCalls.OnCallNew += (call, reinvite) => Print("event CallNew cid=" + call.Cid + " from=" + call.RemotePart.SipUriUser + " video=" + call.IsVideo);
+            AmsipCalls.OnCallStatus += (cid, uuid, video, direction, status, media, infos, reason, local) =>
+                Print("event CallStatus cid=" + cid + " " + direction + " " + status + " reason=" + reason);
+            AmsipCalls.OnCallUpdate += (oldCid, newCid, direction, remote, local) => Print("event CallUpdate cid=" + oldCid + " newcid=" + newCid + " remote=" + remote);
+            AmsipCalls.OnCallHold += (call, hold) => Print("event CallHold cid=" + call.Cid + " " + hold);
+            AmsipCalls.OnCallHoldRemote += (call, hold) => Print("event CallHoldRemote cid=" + call.Cid + " " + hold);
+            AmsipCalls.OnCallChangeVideo += (call, enable) => Print("event CallChangeVideo cid=" + call.Cid + " " + enable);
+            AmsipCalls.OnCallActive += (uuid, cid) => Print("event CallActive cid=" + cid);
+            AmsipCalls.OnCallMuteChange += (call, muted) => Print("event CallMute cid=" + call.Cid + " " + muted);
+            AmsipCalls.OnCallOpenCalls += count => Print("event OpenCalls " + count);
+            AmsipCalls.OnSipNotify += (sender, e) => Print("event SipNotify " + e.Event + " " + e.ContentType + " " + e.NotificationBody.Replace("\r\n", " ").Trim());
+            AmsipCalls.OnFailure += (sender, e) => Print("event Failure " + e.Reason + " feature=" + e.IsFeatureToggle);
+            AmsipCalls.OnRemotePartUpdate += (sender, e) => Print("event RemotePartUpdate cid=" + e.CallId + " " + e.RemotePart);
+        }
+    }
+}
