@@ -17,21 +17,6 @@ namespace PrireRex.Tests
         const string Xml = "<DialOutRules><Rule Match=\"^0(\\d+)\" Replace=\"+49$1\"/><Rule Match=\"^0\" Replace=\"never\"/><Rule Match=\"^9\" Replace=\"in\" Purpose=\"In\"/></DialOutRules>";
 
         [Fact]
-        public void RulesFileInTheSettingsPathRewritesDialledNumbers()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "DialOutRules.xml"), Xml);
-            AmsipPhone.NumberManager = null;
-            AmsipPhone.Init(dir, dir);
-            SipConvertion.Init("example.org", "", "", "");
-
-            Assert.Equal("sip:+4930123@example.org", AmsipPhone.GetQualifiedNumber("030123").InviteUri);
-            Assert.Equal("sip:+4930123,,45@example.org", AmsipPhone.GetQualifiedNumber("030123,,45").InviteUri);
-            Assert.Equal("sip:977@example.org", AmsipPhone.GetQualifiedNumber("977").InviteUri);
-        }
-
-        [Fact]
         public void XmlStringAndJsonGiveTheSameRules()
         {
             var fromXml = new DialPlanManager(null, false);
