@@ -376,6 +376,9 @@ namespace PrireRex.PBX
                 case eXosip_event_type.EXOSIP_CALL_CLOSED:
                     onClosed(evt, Call_FailureReason.RELEASED);
                     break;
+                case eXosip_event_type.EXOSIP_CALL_RELEASED:
+                    onClosed(evt, Call_FailureReason.NONE);
+                    break;
                 case eXosip_event_type.EXOSIP_CALL_MESSAGE_NEW:
                     onDialogRequest(evt);
                     break;

@@ -43,7 +43,7 @@ namespace PrireRex.Example
 
             string settings = Path.Combine(Path.GetTempPath(), "prirerex-phone-" + number);
             Directory.CreateDirectory(settings);
-            var features = new List<FeatureCode> { new FeatureCode("main", "dnd", "*446", "#446") };
+            var features = new List<FeatureCode> { new FeatureCode("main", "dnd", "*446", "#446"), new FeatureCode("main", "cfu", "*21", "#21") };
             var account = new AmsipPhone.AccountInfo("main", true, displayName, number, args[1], number, registrar, "", "", "", 3600, features, "800");
             AmsipPhone.ChangeAccountList(new List<AmsipPhone.AccountInfo> { account });
             AmsipPhone.Init(settings, AppDomain.CurrentDomain.BaseDirectory);
@@ -105,17 +105,56 @@ namespace PrireRex.Example
                 case "calls": return AmsipCalls.GetAllCallsCount() + " calls, " + AmsipCalls.GetConnectedCallsCount() + " connected";
                 case "register": AmsipPhone.Register(); return true;
                 case "unregister": AmsipPhone.Unregister(); return true;
+                case "chat": return AmsipChats.SendMessage("T140", word[1], string.Join(" ", word.Skip(2)));
+                case "chatclose": return AmsipChats.Close("T140", AmsipChats.ResolveURI("T140", word[1]));
+                case "chattypes": return string.Join(", ", AmsipChats.GetChatTypes());
+                case "sendfile": return Watch(AmsipFileTransfer.SendFile(word[1], word[2]));
+                case "acceptfile": AmsipFileTransfer.Accept(_transfer, word[1]); return _transfer.TransferFileInfo.Name;
+                case "declinefile": AmsipFileTransfer.Decline(_transfer); return true;
+                case "cancelfile": AmsipFileTransfer.Cancel(_transfer); return true;
+                case "features": return string.Join(", ", AmsipPhone.FeatureCodeGet("main").Select(f => f.Name + " (" + f.Label + ")"));
+                case "feature":
+                    FeatureCode feature = AmsipPhone.FeatureCodeGet("main").Find(f => f.Name == word[1]);
+                    feature.IsOn = word[2] == "on";
+                    AmsipPhone.FeatureCodeChange("main", feature);
+                    return feature.IsOn;
+                case "featureinit": AmsipPhone.FeatureCodeSendInit(); return true;
                 case "accounts": return string.Join(", ", AmsipPhone.Accounts().Select(a => a.ID + " " + a.RegisterState + (a.IsError ? " error" : "")));
                 case "help":
                     return "call N, answer [cid], hangup cid, hold cid, unhold cid, holdfirst [off], conference cid, conferencehold [off], " +
                         "forward cid N, transfer cid cid, tovoicemail cid, mute cid, unmute cid, dtmf cid digits, rejectsecond [off], " +
-                        "forwardsecond [N], calls, register, unregister, accounts, quit";
+                        "forwardsecond [N], calls, register, unregister, accounts, chat N text, chatclose N, chattypes, sendfile N path, " +
+                        "acceptfile folder, declinefile, cancelfile, features, feature name on|off, featureinit, quit";
             }
             return "unknown command";
         }
 
+        private static PrireRex.FileTransfer.SipFileTransfer _transfer;
+
+        private static object Watch(PrireRex.FileTransfer.SipFileTransfer transfer)
+        {
+            _transfer = transfer;
+            if (transfer == null)
+                return false;
+            transfer.OnProgressTransfer += percent => Print("event FileProgress " + percent);
+            transfer.OnCompleteFileTransfer += t => Print("event FileComplete " + t.TransferFileInfo.FullName);
+            transfer.OnCancel += reason => Print("event FileCancel " + reason);
+            return transfer.Cid;
+        }
+
         private static void Subscribe()
         {
+            AmsipChats.OnChatMessage += (id, messageId, message, echo, type) => { if (!echo) Print("event ChatMessage " + id + " " + message); };
+            AmsipChats.OnChatResponse += (uri, messageId, type) => Print("event ChatResponse " + uri);
+            AmsipChats.OnChatClose += (chat, direction, reason, type) => Print("event ChatClose " + chat.InviteUri + " " + reason);
+            AmsipFileTransfer.OnFileTransferOffered += transfer =>
+            {
+                Watch(transfer);
+                Print("event FileOffered " + transfer.TransferFileInfo.Name + " " + transfer.TransferFileSize + " from " + transfer.Contact.SipUriUser);
+            };
+            AmsipPresence.OnChangeOwnStatus += status => Print("event OwnStatus " + status);
+            AmsipPresence.OnChangeStatus += (address, status) => Print("event Status " + address.SipUriUser + " " + status);
+            AmsipPresence.OnVoiceMail += (available, newCount, total) => Print("event VoiceMail " + available + " " + newCount + "/" + total);
             AmsipPhone.OnLiveStateChanged += state => Print("event LiveState " + state);
             AmsipPhone.OnError += ex => Print("event Error " + ex.Message);
             AmsipPhone.OnRegistrarChanged += registrar => Print("event Registrar " + registrar);

@@ -68,6 +68,7 @@ typedef struct call {
     char referto[512];
     text_block_t *texts; char *last_text;
     char fname[1024], fshort[256], fpath[1024]; int fsize, fsent, frecv; FILE *fin, *fout;
+    int fnext; long long fdue;   /* the next chunk to send, and when: about 800 kB/s */
     FILE *rec; long long rec_start;
     struct call *next;
 } call_t;
@@ -400,19 +401,13 @@ static void on_media(const msg_t *m)
         snprintf(c->fname, sizeof c->fname, "%.*s", m->blen, m->body);
         c->fsize = atoi(s(msg_get(m, "Size", 0)));
     } else if (strcmp(kind, "fileready") == 0 || strcmp(kind, "fileack") == 0) {
-        static char chunk[8192];
         int off = atoi(s(msg_get(m, "Offset", 0)));
         if (!c->fin)
             return;
         if (off > c->fsent)
             c->fsent = off;
-        fseek(c->fin, off, SEEK_SET);
-        int n = (int)fread(chunk, 1, sizeof chunk, c->fin);
-        if (n > 0) {
-            char o[32];
-            snprintf(o, sizeof o, "%d", off);
-            send_media(c, "chunk", "Offset", o, chunk, n);
-        }
+        c->fnext = off;
+        c->fdue = now_ms() + 10;
     } else if (strcmp(kind, "chunk") == 0) {
         int off = atoi(s(msg_get(m, "Offset", 0)));
         if (!c->fout || off != c->frecv)
@@ -576,6 +571,28 @@ static void on_response(msg_t *m, tr_t *t)
         tr_remove(t);
 }
 
+static int file_chunks(void)
+{
+    static char chunk[8192];
+    int active = 0;
+    for (call_t *c = calls; c; c = c->next) {
+        if (c->closed || !c->fin || c->fnext < 0)
+            continue;
+        active = 1;
+        if (c->fdue > now_ms())
+            continue;
+        fseek(c->fin, c->fnext, SEEK_SET);
+        int n = (int)fread(chunk, 1, sizeof chunk, c->fin);
+        if (n > 0) {
+            char o[32];
+            snprintf(o, sizeof o, "%d", c->fnext);
+            send_media(c, "chunk", "Offset", o, chunk, n);
+        }
+        c->fnext = -1;
+    }
+    return active;
+}
+
 static void timers(void)
 {
     long long now = now_ms();
@@ -622,9 +639,10 @@ static void *net_loop(void *arg)
 {
     static char buf[MSG_MAX + 1];
     (void)arg;
+    int sending = 0;
     while (running) {
         struct pollfd pf = { sock, POLLIN, 0 };
-        int r = poll(&pf, 1, 50);
+        int r = poll(&pf, 1, sending ? 1 : 50);
         pthread_mutex_lock(&lk);
         if (r > 0) {
             struct sockaddr_in from;
@@ -647,6 +665,7 @@ static void *net_loop(void *arg)
             msg_free(m);
         }
         timers();
+        sending = file_chunks();
         video_frames();
         pthread_mutex_unlock(&lk);
     }
@@ -1143,6 +1162,7 @@ int am_session_stop(int cid, int did, int code)
             }
     } else
         send_request(dialog_request(c, "BYE"), c->proxy, NULL, c->cid, c->did, 0, 0);
+    ev_push(CALL_RELEASED, 0, c->did, 0, c->cid, 0, NULL, NULL, "released");
     call_close(c);
     pthread_mutex_unlock(&lk);
     return 0;
@@ -1430,6 +1450,7 @@ int am_session_send_file(int cid, int did, const char *filename, const char *sho
         fseek(c->fin, 0, SEEK_END);
         c->fsize = (int)ftell(c->fin);
         c->fsent = 0;
+        c->fnext = -1;
         snprintf(c->fname, sizeof c->fname, "%s", filename);
         snprintf(c->fshort, sizeof c->fshort, "%s", short_name ? short_name : filename);
         char size[32];

@@ -243,7 +243,7 @@ static void forward(msg_t *m, const struct sockaddr_in *from)
     }
     const char *callid = msg_get(m, "Call-ID", 0);
     pcall_t *pc = callid ? pcall(callid) : NULL;
-    if (strcmp(m->method, "INVITE") == 0 && !pc) {
+    if (strcmp(m->method, "INVITE") == 0 && !pc && m->body && strstr(m->body, "m=audio")) {
         pc = pcall_new(callid);
         addr_user(msg_get(m, "From", 0), pc->a, sizeof pc->a);
         snprintf(pc->b, sizeof pc->b, "%s", user);
