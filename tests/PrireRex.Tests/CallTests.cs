@@ -294,6 +294,7 @@ namespace PrireRex.Tests
                 AmsipPhone.Unregister();
                 f.Log.WaitFor(mark, "AccountState main UNREGISTERED ok");
                 f.Log.WaitFor(mark, "AccountState acc204 UNREGISTERED ok");
+                f.Log.WaitFor(mark, "OwnStatus OFFLINE");
             }
             finally
             {

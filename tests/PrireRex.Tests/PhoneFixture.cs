@@ -170,6 +170,15 @@ namespace PrireRex.Tests
             AmsipCalls.OnCallUpdate += (oldCid, newCid, direction, remote, local) => Log.Add("CallUpdate cid=" + oldCid + " newcid=" + newCid + " remote=" + remote);
             AmsipCalls.OnCallHoldRemote += (call, hold) => Log.Add("CallHoldRemote cid=" + call.Cid + " " + hold);
             AmsipCalls.OnSipNotify += (sender, e) => Log.Add("SipNotify " + e.Event + " " + e.NotificationBody);
+            AmsipCalls.OnFailure += (sender, e) => Log.Add("Failure " + e.Reason + " feature=" + e.IsFeatureToggle);
+            AmsipChats.OnChatMessage += (id, messageId, message, echo, type) => Log.Add("ChatMessage " + id + " " + message + (echo ? " echo" : ""));
+            AmsipChats.OnChatResponse += (uri, messageId, type) => Log.Add("ChatResponse " + uri);
+            AmsipChats.OnChatClose += (chat, direction, reason, type) => Log.Add("ChatClose " + chat.InviteUri);
+            AmsipPresence.OnChangeOwnStatus += status => Log.Add("OwnStatus " + status);
+            AmsipPresence.OnChangeStatus += (address, status) => Log.Add("Status " + address.SipUriUser + " " + status);
+            AmsipPresence.OnVoiceMail += (available, newCount, total) => Log.Add("VoiceMail " + available + " " + newCount + "/" + total);
+            AmsipPhone.OnFeaturesReceived += items => Log.Add("Features " + string.Join(",", items.Select(i => i.Code + "=" + i.Enabled)));
+            AmsipPhone.OnFeatureCodeChanged += (id, feature) => Log.Add("FeatureCodeChanged " + id + " " + feature.Name + " " + feature.IsOn);
 
             int mark = Log.Mark;
             RegisterOnly(Account("201", true));
