@@ -377,7 +377,10 @@ namespace PrireRex.PBX
                     onClosed(evt, Call_FailureReason.RELEASED);
                     break;
                 case eXosip_event_type.EXOSIP_CALL_RELEASED:
-                    onClosed(evt, Call_FailureReason.NONE);
+                    // A chat closed here ends here too; calls and files end with their own calls.
+                    Session released = sessionById(evt.cid);
+                    if (released != null && released.Kind == SessionKind.Chat)
+                        onClosed(evt, Call_FailureReason.NONE);
                     break;
                 case eXosip_event_type.EXOSIP_CALL_MESSAGE_NEW:
                     onDialogRequest(evt);

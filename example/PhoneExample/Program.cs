@@ -1,3 +1,4 @@
+using PrireRex;
 using PrireRex.Phone;
 using System;
 using System.Collections.Generic;
@@ -39,6 +40,10 @@ namespace PrireRex.Example
             AmsipSound.SetRecordingDevice(string.Empty);
             AmsipSound.SetPlaybackDevice(string.Empty);
             AmsipSound.SetRingerDevice(string.Empty);
+            AmsipPhone.CTIPort = int.Parse(registrar.Split(':').Last()) + 1;
+            AmsipPhone.CTIOwnerNumber = number;
+            AmsipPhone.CTIUser = number;
+            AmsipPhone.CTIPwd = args[1];
             Subscribe();
 
             string settings = Path.Combine(Path.GetTempPath(), "prirerex-phone-" + number);
@@ -83,7 +88,9 @@ namespace PrireRex.Example
         {
             switch (word[0])
             {
-                case "call": return AmsipCalls.InitiateCall(false, word[1])?.Cid;
+                case "call": return Keep(AmsipCalls.InitiateCall(false, word[1]));
+                case "videocall": return Keep(AmsipCalls.InitiateCall(true, word[1]));
+                case "answervideo": return AmsipCalls.Accept(true, Id(word, 1), true);
                 case "answer": return word.Length > 1 ? AmsipCalls.Accept(false, Id(word, 1), true) : AmsipCalls.AcceptLatestIncomingCall();
                 case "hangup": return AmsipCalls.Hangup(Id(word, 1));
                 case "hold": return AmsipCalls.Hold(Id(word, 1), true, false);
@@ -119,17 +126,65 @@ namespace PrireRex.Example
                     AmsipPhone.FeatureCodeChange("main", feature);
                     return feature.IsOn;
                 case "featureinit": AmsipPhone.FeatureCodeSendInit(); return true;
+                case "video": AmsipCalls.Video(Id(word, 1), word[2] == "on"); return true;
+                case "videoconnected": return AmsipCalls.VideoConnected(_calls[Id(word, 1)].Did);
+                case "camera": AmsipVideo.CamDevice = string.Join(" ", word.Skip(1)); return AmsipVideo.CamDevice;
+                case "cameras": return string.Join(", ", AmsipVideo.CameraDevices.Select(d => d.Name));
+                case "resolution": AmsipVideo.Resolution = word[1]; AmsipVideo.ReInit(); return AmsipVideo.Resolution;
+                case "bandwidth": AmsipVideo.UpBandwidth = Id(word, 1); AmsipVideo.DownBandwidth = Id(word, 2); AmsipVideo.ReInit(); return true;
+                case "videocodecs": AmsipVideo.VideoCodecPrios = word[1].Split(',').ToList(); AmsipVideo.ReInit(); return true;
+                case "show": AmsipVideo.Show(word[1] == "on"); return true;
+                case "record": return AmsipCalls.RecordingStart(Id(word, 1), word[2]);
+                case "stoprecord": return AmsipCalls.RecordingStop(Id(word, 1), word.Length > 2 && word[2] == "delete");
+                case "devices":
+                    return "in: " + string.Join(", ", AmsipSound.RecordingDevices().Select(d => d.DisplayName)) +
+                        "; out: " + string.Join(", ", AmsipSound.PlaybackDevices().Select(d => d.DisplayName));
+                case "selectdevices": return AmsipSound.SetRecordingDevice(word[1]) && AmsipSound.SetPlaybackDevice(word[2]) && AmsipSound.SetRingerDevice(word[3]);
+                case "volume":
+                    if (word[1] == "rec") AmsipSound.ChangeCallVolumeRecording(Id(word, 2));
+                    else if (word[1] == "play") AmsipSound.ChangeCallVolumePlayback(Id(word, 2));
+                    else AmsipSound.ChangeCallVolumeRinger(Id(word, 2));
+                    return true;
+                case "volumes": return AmsipSound.GetInVolume() + " " + AmsipSound.GetPlaybackVolume() + " " + AmsipSound.GetRingerVolume();
+                case "ringer": AmsipSound.RingerInWavFile = word[1]; AmsipSound.RingerOutWavFile = word[2]; return true;
+                case "codec": AmsipSound.SetAudioCodecPrio(Id(word, 1), word[2]); return true;
+                case "echo": return AmsipSound.SetUseEchoCanceller(word[1] == "on");
+                case "rate": return AmsipSound.SetRate(Id(word, 1));
+                case "noise": return AmsipSound.SetReduceBackgroundNoise(word[1] == "on");
+                case "headsets": return string.Join(", ", AmsipHid.HookDeviceList().Keys);
+                case "headset": AmsipHid.HookDeviceChange(word[1]); return word[1];
+                case "press":
+                    var headset = word[1] == "jabra" ? Headsets.JabraSdk.Device : Headsets.PlantronicsSdk.Device;
+                    headset.Press((Headsets.HeadsetButton)Enum.Parse(typeof(Headsets.HeadsetButton), word[2], true));
+                    return "ringing " + headset.IsRinging + ", in call " + headset.IsInCall + ", muted " + headset.IsMuted;
+                case "cti": AmsipCalls.DefaultCallType = word[1] == "on" ? DefaultCallType.CTI : DefaultCallType.AUDIO; return AmsipCalls.DefaultCallType;
+                case "machineid": return AmsipProtection.GetHDDGuid();
+                case "log": return string.Join(", ", Enum.GetValues(typeof(ResultLogType)).Cast<ResultLogType>().Select(t => t + " " + TraceLog.GetDat(DateTime.MinValue, t).Count));
                 case "accounts": return string.Join(", ", AmsipPhone.Accounts().Select(a => a.ID + " " + a.RegisterState + (a.IsError ? " error" : "")));
                 case "help":
                     return "call N, answer [cid], hangup cid, hold cid, unhold cid, holdfirst [off], conference cid, conferencehold [off], " +
                         "forward cid N, transfer cid cid, tovoicemail cid, mute cid, unmute cid, dtmf cid digits, rejectsecond [off], " +
                         "forwardsecond [N], calls, register, unregister, accounts, chat N text, chatclose N, chattypes, sendfile N path, " +
-                        "acceptfile folder, declinefile, cancelfile, features, feature name on|off, featureinit, quit";
+                        "answervideo cid, acceptfile folder, declinefile, cancelfile, features, feature name on|off, featureinit, videocall N, video cid on|off, " +
+                        "videoconnected cid, camera name, cameras, resolution qcif|cif|vga|hd, bandwidth up down, videocodecs a,b, show on|off, " +
+                        "record cid folder, stoprecord cid [delete], devices, selectdevices in out ring, volume rec|play|ring N, volumes, " +
+                        "ringer in.wav out.wav, codec index name, echo on|off, rate N, noise on|off, headsets, headset id, " +
+                        "press jabra|plantronics answer|hangup|mute, cti on|off, machineid, log, quit";
             }
             return "unknown command";
         }
 
         private static PrireRex.FileTransfer.SipFileTransfer _transfer;
+        private static int _frames;
+        private static readonly Dictionary<int, Call> _calls = new Dictionary<int, Call>();
+
+        private static object Keep(Call call)
+        {
+            if (call == null)
+                return null;
+            _calls[call.Cid] = call;
+            return call.Cid;
+        }
 
         private static object Watch(PrireRex.FileTransfer.SipFileTransfer transfer)
         {
@@ -152,6 +207,15 @@ namespace PrireRex.Example
                 Watch(transfer);
                 Print("event FileOffered " + transfer.TransferFileInfo.Name + " " + transfer.TransferFileSize + " from " + transfer.Contact.SipUriUser);
             };
+            AmsipSound.OnRecorded += (uuid, number, file) => Print("event Recorded " + number.SipUriUser + " " + file);
+            AmsipVideo.OnVideoShow += enable => Print("event VideoShow " + enable);
+            AmsipHid.OnHidDeviceChanged += () => Print("event HeadsetsChanged " + string.Join(", ", AmsipHid.HookDeviceList().Values));
+            TraceLog.OnAppStop += (message, stack) => Print("event AppStop " + message);
+            AmsipVideo.OnVideoCallback += (pin, width, height, format, size, data) =>
+            {
+                if (++_frames % 10 == 1)
+                    Print("event VideoFrame " + width + "x" + height + " format " + format + " size " + size);
+            };
             AmsipPresence.OnChangeOwnStatus += status => Print("event OwnStatus " + status);
             AmsipPresence.OnChangeStatus += (address, status) => Print("event Status " + address.SipUriUser + " " + status);
             AmsipPresence.OnVoiceMail += (available, newCount, total) => Print("event VoiceMail " + available + " " + newCount + "/" + total);
@@ -165,6 +229,7 @@ namespace PrireRex.Example
                     Print("event AccountState " + account.ID + " " + account.RegisterState + (account.IsError ? " error" : "") + " " + account.Reason);
             };
             AmsipPhone.OnFeatureCodeChanged += (id, feature) => Print("event FeatureCodeChanged " + id + " " + feature.Name + " " + feature.IsOn);
+            AmsipCalls.OnCallNew += (call, reinvite) => Keep(call);
             AmsipCalls.OnCallNew += (call, reinvite) => Print("event CallNew cid=" + call.Cid + " from=" + call.RemotePart.SipUriUser + " video=" + call.IsVideo);
             AmsipCalls.OnCallStatus += (cid, uuid, video, direction, status, media, infos, reason, local) =>
                 Print("event CallStatus cid=" + cid + " " + direction + " " + status + " reason=" + reason);

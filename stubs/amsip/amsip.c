@@ -444,6 +444,8 @@ static void on_request(msg_t *m, const struct sockaddr_in *from)
             c->offered = media_of(m, &c->peer, &c->has_peer);
             c->next = calls;
             calls = c;
+            for (const char *line = m->body ? strstr(m->body, "m=") : NULL; line; line = strstr(line + 2, "\nm="))
+                fprintf(stderr, "amsip stand-in: offered %.*s\n", (int)strcspn(line + (*line == '\n'), "\r\n"), line + (*line == '\n'));
             tr_t *t = server_tr(m, from, c);
             c->inv_tid = t->tid;
             ev_push(CALL_INVITE, t->tid, c->did, 0, c->cid, 0, m, NULL, NULL);
@@ -737,6 +739,7 @@ int am_option_conference_set_audio_option(int conf, int opt, void *arg)
     pthread_mutex_lock(&lk);
     audio_options[opt - 5000] = *(int *)arg;
     pthread_mutex_unlock(&lk);
+    fprintf(stderr, "amsip stand-in: audio option %d = %d\n", opt, *(int *)arg);
     return 0;
 }
 
@@ -752,6 +755,8 @@ int am_option_conference_set_video_option(int conf, int opt, void *arg)
         image_cb = (image_cb_t)arg;
     else if (opt == 6000 && arg) {
         video_setup_t *v = arg;
+        if (v->input_width > 0 && v->input_height > 0 && (v->camera != camera || v->input_width != video_w || v->input_height != video_h))
+            fprintf(stderr, "amsip stand-in: camera %d, %dx%d\n", v->camera, v->input_width, v->input_height);
         camera = v->camera;
         if (v->input_width > 0 && v->input_height > 0) {
             video_w = v->input_width;

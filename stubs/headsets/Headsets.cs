@@ -33,10 +33,13 @@ namespace Headsets
         public event Action<Headset, HeadsetButton> ButtonPressed;
 
         /// <summary>
-        /// A press of a headset button, as the user would make it.
+        /// A press of a headset button, as the user would make it; the mute button switches the
+        /// headset's own mute first.
         /// </summary>
         public void Press(HeadsetButton button)
         {
+            if (button == HeadsetButton.Mute)
+                IsMuted = !IsMuted;
             var handler = ButtonPressed;
             if (handler != null)
                 handler(this, button);

@@ -693,7 +693,7 @@ namespace PrireRex.Phone
                         int deviceId = AmsipDevices.DeviceOutByName(RingerDeviceID).ID;
                         if (deviceId >= 0)
                         {
-                            propertyTable.Enqueue(new propertyObject("OptionSetVolumeOutSoundCard", new object[] { deviceId, 1, _tempRingerVolume }));
+                            propertyTable.Enqueue(new propertyObject("OptionSetVolumeOutSoundCard", new object[] { deviceId, 0, _tempRingerVolume }));
                             propertyTable.Enqueue(new propertyObject("OptionSetMuteOutSoundCard", new object[] { deviceId, 0, 0 }));
                             propertyTable.Enqueue(new propertyObject("OptionSetMuteOutSoundCard", new object[] { deviceId, 1, 0 }));
                         }

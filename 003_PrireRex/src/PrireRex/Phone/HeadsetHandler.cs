@@ -100,7 +100,7 @@ namespace PrireRex.Phone
                     break;
                 case HeadsetButton.Mute:
                     if (OnCallMute != null)
-                        OnCallMute(this, !headset.IsMuted);
+                        OnCallMute(this, headset.IsMuted);
                     break;
             }
         }
