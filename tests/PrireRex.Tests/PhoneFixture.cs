@@ -119,6 +119,7 @@ namespace PrireRex.Tests
         public static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name;
 
         public readonly EventLog Log = new EventLog();
+        public readonly EventLog Pbx = new EventLog();
         public readonly string Registrar;
         public readonly string Settings = Path.Combine(Path.GetTempPath(), "prirerex-tests-" + Guid.NewGuid());
         public FarPhone Far;
@@ -147,12 +148,18 @@ namespace PrireRex.Tests
             Registrar = "127.0.0.1:" + port;
             _pbx = Process.Start(new ProcessStartInfo(Path.Combine(Root, "stubs", "amsip", "amsip-pbx"),
                 port + " " + (port + 1) + " \"" + Path.Combine(Root, "stubs", "amsip", "accounts.txt") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            _pbx.OutputDataReceived += (s, e) => { if (e.Data != null) Pbx.Add(e.Data); };
+            _pbx.BeginOutputReadLine();
             Directory.CreateDirectory(Settings);
             File.WriteAllText(Path.Combine(Settings, "DialOutRules.xml"), "<DialOutRules><Rule Match=\"^0(\\d+)$\" Replace=\"$1\"/></DialOutRules>");
 
             AmsipPhone.MaxAudioCalls = 4;
             AmsipPhone.DTMFMode = Call_DTMF_Type.INBAND_RFC2833.ToString();
             AmsipPhone.Voicemail = "800";
+            AmsipPhone.CTIPort = port + 1;
+            AmsipPhone.CTIOwnerNumber = "201";
+            AmsipPhone.CTIUser = "201";
+            AmsipPhone.CTIPwd = "wrong";
             AmsipSound.SetRecordingDevice(string.Empty);
             AmsipSound.SetPlaybackDevice(string.Empty);
             AmsipSound.SetRingerDevice(string.Empty);
@@ -169,6 +176,9 @@ namespace PrireRex.Tests
             AmsipCalls.OnCallNew += (call, reinvite) => Log.Add("CallNew cid=" + call.Cid + " from=" + call.RemotePart.SipUriUser);
             AmsipCalls.OnCallUpdate += (oldCid, newCid, direction, remote, local) => Log.Add("CallUpdate cid=" + oldCid + " newcid=" + newCid + " remote=" + remote);
             AmsipCalls.OnCallHoldRemote += (call, hold) => Log.Add("CallHoldRemote cid=" + call.Cid + " " + hold);
+            AmsipCalls.OnCallMuteChange += (call, muted) => Log.Add("CallMute cid=" + call.Cid + " " + muted);
+            AmsipSound.OnRecorded += (uuid, number, file) => Log.Add("Recorded " + number.SipUriUser + " " + file);
+            AmsipVideo.OnVideoCallback += (pin, width, height, format, size, data) => Log.Add("VideoFrame " + width + "x" + height + " format " + format + " size " + size);
             AmsipCalls.OnSipNotify += (sender, e) => Log.Add("SipNotify " + e.Event + " " + e.NotificationBody);
             AmsipCalls.OnFailure += (sender, e) => Log.Add("Failure " + e.Reason + " feature=" + e.IsFeatureToggle);
             AmsipChats.OnChatMessage += (id, messageId, message, echo, type) => Log.Add("ChatMessage " + id + " " + message + (echo ? " echo" : ""));

@@ -184,5 +184,29 @@ namespace PrireRex.Tests
                 TraceLog.DebugMode = 6;
             }
         }
+
+        [Fact]
+        public void LogIsTrimmedPastItsBufferAndAppStopIsRaised()
+        {
+            string stopped = null;
+            LogAppStopHandler onStop = (message, stack) => stopped = message;
+            TraceLog.OnAppStop += onStop;
+            try
+            {
+                for (int i = 0; i < 1300; i++)
+                    TraceLog.WriteLine(LogMessageType.Info, "filler", "filler");
+                TraceLog.WriteLine(LogMessageType.ErrorAppStop, "Stop", Environment.StackTrace, new Exception("stopping"));
+                for (int i = 0; i < 200 && stopped == null; i++)
+                    Thread.Sleep(50);
+                Assert.Equal("stopping", stopped);
+                for (int i = 0; i < 200 && TraceLog.GetDat(DateTime.MinValue, ResultLogType.All).Count > 1000; i++)
+                    Thread.Sleep(50);
+                Assert.InRange(TraceLog.GetDat(DateTime.MinValue, ResultLogType.All).Count, 900, 1000);
+            }
+            finally
+            {
+                TraceLog.OnAppStop -= onStop;
+            }
+        }
     }
 }
