@@ -243,10 +243,13 @@ static void forward(msg_t *m, const struct sockaddr_in *from)
     }
     const char *callid = msg_get(m, "Call-ID", 0);
     pcall_t *pc = callid ? pcall(callid) : NULL;
-    if (strcmp(m->method, "INVITE") == 0 && !pc && m->body && strstr(m->body, "m=audio")) {
-        pc = pcall_new(callid);
-        addr_user(msg_get(m, "From", 0), pc->a, sizeof pc->a);
-        snprintf(pc->b, sizeof pc->b, "%s", user);
+    if (strcmp(m->method, "INVITE") == 0 && !pc) {
+        /* only audio sessions count as being on the phone */
+        if (m->body && strstr(m->body, "m=audio")) {
+            pc = pcall_new(callid);
+            addr_user(msg_get(m, "From", 0), pc->a, sizeof pc->a);
+            snprintf(pc->b, sizeof pc->b, "%s", user);
+        }
         for (int i = 0; i < 64; i++)
             if (!trying[i].m) {
                 trying[i].m = msg_response(m, 100);

@@ -53,17 +53,32 @@ namespace PrireRex.Tests
         {
             AmsipVideo.Resolution = "qcif";
             AmsipVideo.ReInit();
-            Call call = Connected("answervideo");
+            Call call = null;
+            AmsipCalls.CallNewHandler offered = (c, reinvite) => call = c;
+            AmsipCalls.OnCallNew += offered;
             int mark = f.Log.Mark, farMark = f.Far.Log.Mark;
-            AmsipCalls.Video(call.Cid, true);
-            f.Far.Log.WaitFor(farMark, "REINVITE: isVideo:True");
+            try
+            {
+                f.Far.Send("videocall 201");
+                f.Log.WaitFor(mark, "CallNew");
+            }
+            finally
+            {
+                AmsipCalls.OnCallNew -= offered;
+            }
+            int cid = call.Cid;
+            Assert.True(AmsipCalls.Accept(true, cid, true));
+            int farCid = f.Far.Cid(farMark, "OUTGOING CONNECTED");
             f.Log.WaitFor(mark, "VideoFrame 176x144 format 2 size 38016");
-            Until(() => AmsipCalls.VideoConnected(call.Did));
+            int did = call.Did;
+            Until(() => AmsipCalls.VideoConnected(did));
 
             farMark = f.Far.Log.Mark;
-            AmsipCalls.Video(call.Cid, false);
+            AmsipCalls.Video(cid, false);
             f.Far.Log.WaitFor(farMark, "REINVITE: isVideo:False");
-            Until(() => !AmsipCalls.VideoConnected(call.Did));
+            Until(() => !AmsipCalls.VideoConnected(did));
+            AmsipCalls.Video(cid, true);
+            f.Far.Log.WaitFor(farMark, "CallChangeVideo cid=" + farCid + " True");
         }
 
         [Fact]

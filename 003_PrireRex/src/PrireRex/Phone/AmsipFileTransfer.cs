@@ -51,12 +51,16 @@ namespace PrireRex.Phone
             if (!AmsipPhone.IsRegistered || string.IsNullOrEmpty(receiver))
                 return null;
             SipFileTransfer transfer = new SipFileTransfer();
-            int cid = transfer.SendInit(new[] { fullFileName }, AmsipPhone.Main_SipIdentity.FullUri,
-                AmsipPhone.GetQualifiedNumber(receiver).InviteUri, AmsipPhone.Main_Proxy, AmsipPhone.Main_OutboundProxy);
-            if (cid < 0)
-                return null;
-            transfer.Cid = cid;
-            add(transfer);
+            // Held until the transfer is listed, so its answer cannot arrive before it.
+            lock (_transferList)
+            {
+                int cid = transfer.SendInit(new[] { fullFileName }, AmsipPhone.Main_SipIdentity.FullUri,
+                    AmsipPhone.GetQualifiedNumber(receiver).InviteUri, AmsipPhone.Main_Proxy, AmsipPhone.Main_OutboundProxy);
+                if (cid < 0)
+                    return null;
+                transfer.Cid = cid;
+                add(transfer);
+            }
             return transfer;
         }
 
