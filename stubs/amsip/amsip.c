@@ -1658,27 +1658,19 @@ int am_player_stop(int card)
 int am_player_stop_all(void) { am_player_stop(0); return am_player_stop(1); }
 int am_player_stop_terminated(void) { return 0; }
 
-int am_codec_info_modify(am_codec_info_t *codec, int index)
+static int codec_modify(char names[][64], int *enabled, am_codec_info_t *codec, int index)
 {
     if (index < 0 || index >= 16)
         return -1;
     pthread_mutex_lock(&lk);
-    snprintf(audio_codecs[index], 64, "%s", codec->name);
-    audio_enabled[index] = codec->enable;
+    snprintf(names[index], 64, "%s", codec->name);
+    enabled[index] = codec->enable;
     pthread_mutex_unlock(&lk);
     return 0;
 }
 
-int am_video_codec_info_modify(am_codec_info_t *codec, int index)
-{
-    if (index < 0 || index >= 16)
-        return -1;
-    pthread_mutex_lock(&lk);
-    snprintf(video_codecs[index], 64, "%s", codec->name);
-    video_enabled[index] = codec->enable;
-    pthread_mutex_unlock(&lk);
-    return 0;
-}
+int am_codec_info_modify(am_codec_info_t *codec, int index) { return codec_modify(audio_codecs, audio_enabled, codec, index); }
+int am_video_codec_info_modify(am_codec_info_t *codec, int index) { return codec_modify(video_codecs, video_enabled, codec, index); }
 
 int am_video_codec_attr_modify(am_video_codec_attr_t *attr)
 {
