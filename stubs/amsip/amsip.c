@@ -204,6 +204,22 @@ static void contact_of(const char *identity, char *out, int max)
     snprintf(out, max, "<sip:%s@127.0.0.1:%d>", user, port);
 }
 
+/* A request that opens a dialog or a registration: From, To, Call-ID, the next CSeq, Contact. */
+static msg_t *new_request(const char *method, const char *uri, const char *from, const char *to,
+                          const char *callid, int *cseq)
+{
+    char cs[48], contact[600];
+    msg_t *m = msg_request(method, uri);
+    msg_add(m, "From", from);
+    msg_add(m, "To", to);
+    msg_add(m, "Call-ID", callid);
+    snprintf(cs, sizeof cs, "%d %s", ++*cseq, method);
+    msg_add(m, "CSeq", cs);
+    contact_of(from, contact, sizeof contact);
+    msg_add(m, "Contact", contact);
+    return m;
+}
+
 static int send_msg(const struct sockaddr_in *to, const msg_t *m)
 {
     static char buf[MSG_MAX];
@@ -298,20 +314,7 @@ static int media_of(const msg_t *m, struct sockaddr_in *peer, int *has_peer)
 
 static msg_t *dialog_request(call_t *c, const char *method)
 {
-    char cseq[64], contact[600];
-    char uri[600];
-    char user[256];
-    addr_user(c->target, user, sizeof user);
-    snprintf(uri, sizeof uri, "%s", c->target);
-    msg_t *r = msg_request(method, uri);
-    msg_add(r, "From", c->local);
-    msg_add(r, "To", c->remote);
-    msg_add(r, "Call-ID", c->callid);
-    snprintf(cseq, sizeof cseq, "%d %s", ++c->cseq, method);
-    msg_add(r, "CSeq", cseq);
-    contact_of(c->local, contact, sizeof contact);
-    msg_add(r, "Contact", contact);
-    return r;
+    return new_request(method, c->target, c->local, c->remote, c->callid, &c->cseq);
 }
 
 static void send_media(call_t *c, const char *kind, const char *extra_name, const char *extra,
@@ -940,16 +943,9 @@ int am_message_answer(int tid, int code)
 /* ---- API: registration ---- */
 static int register_send(reg_t *r, int expires)
 {
-    char cseq[32], exp[16], contact[600], auth[300];
+    char exp[16], auth[300];
     char user[256];
-    msg_t *m = msg_request("REGISTER", r->proxy);
-    msg_add(m, "From", r->identity);
-    msg_add(m, "To", r->identity);
-    msg_add(m, "Call-ID", r->callid);
-    snprintf(cseq, sizeof cseq, "%d REGISTER", ++r->cseq);
-    msg_add(m, "CSeq", cseq);
-    contact_of(r->identity, contact, sizeof contact);
-    msg_add(m, "Contact", contact);
+    msg_t *m = new_request("REGISTER", r->proxy, r->identity, r->identity, r->callid, &r->cseq);
     snprintf(exp, sizeof exp, "%d", expires);
     msg_add(m, "Expires", exp);
     addr_user(r->identity, user, sizeof user);
@@ -1018,7 +1014,7 @@ int am_register_remove(int rid)
 /* ---- API: sessions ---- */
 static int session_start(const char *identity, const char *url, const char *proxy, const char *outbound, int media)
 {
-    char body[1024], cseq[32], contact[600], target[1024];
+    char body[1024], target[1024];
     pthread_mutex_lock(&lk);
     call_t *c = calloc(1, sizeof(call_t));
     c->cid = next_id++;
@@ -1054,14 +1050,7 @@ static int session_start(const char *identity, const char *url, const char *prox
     snprintf(c->proxy, sizeof c->proxy, "%s", outbound && *outbound ? outbound : s(proxy));
     c->next = calls;
     calls = c;
-    msg_t *m = msg_request("INVITE", target);
-    msg_add(m, "From", c->local);
-    msg_add(m, "To", target);
-    msg_add(m, "Call-ID", c->callid);
-    snprintf(cseq, sizeof cseq, "%d INVITE", ++c->cseq);
-    msg_add(m, "CSeq", cseq);
-    contact_of(c->local, contact, sizeof contact);
-    msg_add(m, "Contact", contact);
+    msg_t *m = new_request("INVITE", target, c->local, target, c->callid, &c->cseq);
     if (replaces[0])
         msg_add(m, "Replaces", replaces);
     media_body(c, media, "sendrecv", body, sizeof body);
@@ -1522,7 +1511,7 @@ int am_session_get_udpftp_bandwidth(int did, am_bandwidth_stats_t *st)
 int am_subscription_start(const char *identity, const char *url, const char *proxy, const char *outbound,
                           const char *evt, const char *accept, int expires)
 {
-    char cseq[32], exp[16], contact[600];
+    char exp[16];
     pthread_mutex_lock(&lk);
     sub_t *sb = calloc(1, sizeof(sub_t));
     sb->sid = next_id++;
@@ -1533,14 +1522,7 @@ int am_subscription_start(const char *identity, const char *url, const char *pro
     snprintf(sb->evt, sizeof sb->evt, "%s", s(evt));
     sb->next = subs;
     subs = sb;
-    msg_t *m = msg_request("SUBSCRIBE", sb->url);
-    msg_add(m, "From", sb->identity);
-    msg_add(m, "To", sb->url);
-    msg_add(m, "Call-ID", sb->callid);
-    snprintf(cseq, sizeof cseq, "%d SUBSCRIBE", ++sb->cseq);
-    msg_add(m, "CSeq", cseq);
-    contact_of(sb->identity, contact, sizeof contact);
-    msg_add(m, "Contact", contact);
+    msg_t *m = new_request("SUBSCRIBE", sb->url, sb->identity, sb->url, sb->callid, &sb->cseq);
     msg_add(m, "Event", sb->evt);
     if (accept)
         msg_add(m, "Accept", accept);
