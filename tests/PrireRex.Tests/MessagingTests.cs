@@ -96,18 +96,9 @@ namespace PrireRex.Tests
         }
 
         [Fact]
-        public void PresenceShowsDoNotDisturbAndTheFarSideGoingOffline()
+        public void PresenceShowsTheFarSideGoingOfflineAndBack()
         {
-            AmsipPhone.FeatureCodeSendInit();
-            FeatureCode dnd = AmsipPhone.FeatureCodeGet("main").Single(c => c.Name == "dnd");
             int mark = f.Log.Mark;
-            dnd.IsOn = true;
-            AmsipPhone.FeatureCodeChange("main", dnd);
-            f.Log.WaitFor(mark, "OwnStatus DND");
-            dnd.IsOn = false;
-            AmsipPhone.FeatureCodeChange("main", dnd);
-            f.Log.WaitFor(mark, "OwnStatus ONLINE");
-
             AmsipPhone.AskForEvents();
             f.Log.WaitFor(mark, "Status 202 ONLINE");
             mark = f.Log.Mark;
@@ -140,17 +131,20 @@ namespace PrireRex.Tests
         }
 
         [Fact]
-        public void FeatureCodesSwitchAtThePbxAndARefusedCodeFails()
+        public void FeatureCodesSwitchAtThePbxWithDoNotDisturbAndARefusedCodeFails()
         {
+            AmsipPhone.FeatureCodeSendInit();
             FeatureCode dnd = AmsipPhone.FeatureCodeGet("main").Single(c => c.Name == "dnd");
             Assert.Equal("Do not disturb", dnd.Label);
             int mark = f.Log.Mark;
             dnd.IsOn = true;
             AmsipPhone.FeatureCodeChange("main", dnd);
             f.Log.WaitFor(mark, "FeatureCodeChanged main dnd True");
+            f.Log.WaitFor(mark, "OwnStatus DND");
             dnd.IsOn = false;
             AmsipPhone.FeatureCodeChange("main", dnd);
             f.Log.WaitFor(mark, "FeatureCodeChanged main dnd False");
+            f.Log.WaitFor(mark, "OwnStatus ONLINE");
 
             AmsipPhone.FeatureCodeChange("main", new FeatureCode("main", "unknown", "*77", "#77") { IsOn = true });
             f.Log.WaitFor(mark, "Failure", "feature=True");
