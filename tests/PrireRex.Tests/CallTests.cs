@@ -113,7 +113,7 @@ namespace PrireRex.Tests
         }
 
         [Fact]
-        public void SecondCallIsRejectedWithRejectSecondCall()
+        public void SecondCallIsRejectedWithRejectSecondCallOrForwardedWithForwardSecondCallTo()
         {
             Connected(f.Far, "202");
             int mark = f.Log.Mark, thirdMark = Third.Log.Mark;
@@ -122,11 +122,18 @@ namespace PrireRex.Tests
             {
                 Third.Send("call 201");
                 Third.Log.WaitFor(thirdMark, "OUTGOING DISCONNECTED reason=REJECTED");
+                AmsipPhone.ForwardSecondCallTo = "800";
+                thirdMark = Third.Log.Mark;
+                Third.Send("call 201");
+                string update = Third.Log.WaitFor(thirdMark, "CallUpdate", "remote=800");
+                Third.Log.WaitFor(thirdMark, "OUTGOING CONNECTED");
+                Third.Send("hangup " + update.Split('=')[2].Split(' ')[0]);
                 Assert.False(f.Log.Has(mark, "CallNew"));
             }
             finally
             {
                 AmsipPhone.RejectSecondCall = false;
+                AmsipPhone.ForwardSecondCallTo = string.Empty;
             }
         }
 

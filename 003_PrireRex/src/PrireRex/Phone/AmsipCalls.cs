@@ -301,6 +301,12 @@ namespace PrireRex.Phone
                 Forward(cid, AmsipPhone.ForwardSecondCallTo, AmsipPhone.OnHoldByForward);
                 return;
             }
+            else if ((getConnectedCallsCount() > 0) && (AmsipPhone.ForwardSecondCallTo.Length > 0))
+            {
+                // A second call is not listed yet, so it is redirected from its offer.
+                AmsipPhone.Redirect(tid, did, AmsipPhone.GetQualifiedNumber(AmsipPhone.ForwardSecondCallTo).InviteUri);
+                return;
+            }
             else if ((getConnectedCallsCount() > 0) && (AmsipPhone.RejectSecondCall))
             {
                 // The reply code comes from the exchange settings under the key "RejectCode".
