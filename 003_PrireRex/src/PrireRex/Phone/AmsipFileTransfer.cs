@@ -22,7 +22,6 @@ namespace PrireRex.Phone
 
         internal static void Init()
         {
-            Dispose();
             AmsipPhone.OnFileTransferNew += AmsipPhone_OnFileTransferNew;
             AmsipPhone.OnFileTransferReceiveStart += AmsipPhone_OnFileTransferReceiveStart;
             AmsipPhone.OnFileTransferSendStart += AmsipPhone_OnFileTransferSendStart;
