@@ -434,6 +434,12 @@ static void on_request(msg_t *m, const struct sockaddr_in *from)
     call_t *c = call_by_callid(callid);
 
     if (strcmp(m->method, "INVITE") == 0) {
+        /* an INVITE inside a dialog this engine has ended: no such call, and nothing to tell */
+        for (call_t *e = calls; !c && e; e = e->next)
+            if (strcmp(e->callid, callid) == 0) {
+                respond(m, from, 481, NULL, NULL);
+                return;
+            }
         if (!c) {
             c = calloc(1, sizeof(call_t));
             c->cid = next_id++;

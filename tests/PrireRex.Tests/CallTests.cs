@@ -213,11 +213,15 @@ namespace PrireRex.Tests
             var second = Connected(Third, "203");
             int farMark = f.Far.Log.Mark, thirdMark = Third.Log.Mark, mark = f.Log.Mark;
             Assert.True(AmsipCalls.Refered(first.Item1, second.Item1));
+            // The hold re-INVITE a quick transfer leaves queued goes out just after the REFER and
+            // crosses the far side's BYE.
+            AmsipPhone.Hold(true, first.Item1, string.Empty);
             string update = f.Far.Log.WaitFor(farMark, "CallUpdate cid=" + first.Item2, "remote=203");
             Third.Log.WaitFor(thirdMark, "CallUpdate cid=" + second.Item2);
             f.Log.WaitFor(mark, "cid=" + first.Item1 + " OUTGOING DISCONNECTED");
             f.Log.WaitFor(mark, "cid=" + second.Item1 + " OUTGOING DISCONNECTED");
             Assert.Equal(0, AmsipCalls.GetAllCallsCount());
+            Assert.False(f.Far.Log.Has(farMark, "CallNew"));
             f.Far.Send("hangup " + update.Split('=')[2].Split(' ')[0]);
         }
 
