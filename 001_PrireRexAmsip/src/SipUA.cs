@@ -175,6 +175,7 @@ namespace PrireRex.Amsip
             {
 
                 i = am_init(StringToPtr(userAgent), debugLevel);
+                FreePinned();
 
             }
             catch (Exception ex)
@@ -208,6 +209,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_reset(StringToPtr(userAgent), debugLevel);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -286,6 +288,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_option_set_password_for_username(StringToPtr(identity), StringToPtr(realm), StringToPtr(user), StringToPtr(pwd));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -308,6 +311,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_option_load_plugins(StringToPtr(directory));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -444,7 +448,7 @@ namespace PrireRex.Amsip
                 return false;
             }
 
-            int i = 0;
+            int i = -1;
             try
             {
                 _videoParams.background_colorR = 0;
@@ -467,8 +471,8 @@ namespace PrireRex.Amsip
                 ex.Log("OptionSetImageCallback");
             }
 
-            // Both a native failure and an exception report false, since i stays 0 only when no
-            // exception occurs and the native call does not return a negative value.
+            // Both a native failure and an exception report false, since i keeps its -1 when the
+            // native call throws.
             if (i < 0)
                 return false;
 
@@ -688,6 +692,7 @@ namespace PrireRex.Amsip
         public static int MessageSend(string identity, string url, string proxy, string outbound_proxy, string buf)
         {
             int i = am_message_send(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), StringToPtr(buf));
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -743,6 +748,7 @@ namespace PrireRex.Amsip
         public static int MessageBuild(ref IntPtr message, string identity, string url, string proxy, string outbound_proxy, string buf)
         {
             int i = ams_message_build(ref message, StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), StringToPtr(buf));
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -803,6 +809,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_message_set_header(request, StringToPtr(hname), StringToPtr(hvalue));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -862,6 +869,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_message_add_header_to_uri(StringToPtr(uri), StringToPtr(header_name), StringToPtr(header_value), dest_uri, dest_size);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -939,15 +947,16 @@ namespace PrireRex.Amsip
         /*------------------------------------------------*/
 
         [DllImport("amsip.dll")]
-        private static extern int am_network_guess_ip(int family, ref IntPtr /*char*/ address, int size);
+        private static extern int am_network_guess_ip(int family, IntPtr /*char*/ address, int size);
         public static int NetworkGuessIp()
         {
-            // A 128-character string of NULs is turned into 128 UTF-8 bytes, and that size is
-            // passed to the native call as the buffer length.
+            // A 128-character string of NULs is turned into 128 UTF-8 bytes plus the terminating
+            // zero, and 128 is passed to the native call as the buffer length.
             IntPtr unm_address = StringToPtr(new string('\0', 128));
             // Family 2 is AF_INET according to the inline note, so only IPv4 is asked for.
-            int i = am_network_guess_ip(2 /* AF_INET */, ref unm_address, 128);
-            string address = Marshal.PtrToStringUni(unm_address);
+            int i = am_network_guess_ip(2 /* AF_INET */, unm_address, 128);
+            string address = PtrToString(unm_address);
+            FreePinned();
             return i;
         }
 
@@ -997,6 +1006,7 @@ namespace PrireRex.Amsip
         public static int NetworkStartAutomatic(string identity, string proxy, int port)
         {
             int i = am_network_start_automatic(StringToPtr(identity), StringToPtr(proxy), port);
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -1012,6 +1022,7 @@ namespace PrireRex.Amsip
         public static int NetworkTestRegistration(string sip_identity, string sip_proxy, int sip_port, ref auto_setup autosetup)
         {
             int i = am_network_test_registration(StringToPtr(sip_identity), StringToPtr(sip_proxy), sip_port, ref autosetup);
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -1027,6 +1038,7 @@ namespace PrireRex.Amsip
         public static int NetworkTestNat(string stun_server, int port, string proxy)
         {
             int i = am_network_test_nat(StringToPtr(stun_server), port, StringToPtr(proxy));
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -1042,6 +1054,7 @@ namespace PrireRex.Amsip
         public static int NetworkGetNatInfo(string stun_server, int srcport)
         {
             int i = am_network_get_nat_info(StringToPtr(stun_server), srcport);
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -1057,6 +1070,7 @@ namespace PrireRex.Amsip
         public static int NetworkGetNat(string stun_server, int srcport)
         {
             int i = am_network_get_nat(StringToPtr(stun_server), srcport);
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -1095,6 +1109,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_register_start(StringToPtr(identity), StringToPtr(proxy), StringToPtr(outbound_proxy), expires_interval);
+                FreePinned();
 
             }
             catch (Exception ex)
@@ -1116,10 +1131,11 @@ namespace PrireRex.Amsip
         public static int RegisterStartWithParameter(string identity, string proxy, string outbound_proxy, int expires_header, string parameter, string parameter_value)
         {
             int i = am_register_start_with_parameter(StringToPtr(identity), StringToPtr(proxy), StringToPtr(outbound_proxy), expires_header, StringToPtr(parameter), StringToPtr(parameter_value));
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
-                , string.Format("am_register_start_with_parameter ({0}, {1}, {2}, {3}, {4}) Result: {5}", identity, proxy, outbound_proxy, StringToPtr(parameter), StringToPtr(parameter_value), i));
+                , string.Format("am_register_start_with_parameter ({0}, {1}, {2}, {3}, {4}) Result: {5}", identity, proxy, outbound_proxy, parameter, parameter_value, i));
             return i;
         }
 
@@ -1174,9 +1190,10 @@ namespace PrireRex.Amsip
             int i = -1;
             try
             {
-                // The length passed is body.Length in UTF-16 characters. A null body throws inside
+                // The length passed is the body's size in UTF-8 bytes. A null body throws inside
                 // the try block, is logged, and the method returns -1.
-                i = am_session_send_notify(did, StringToPtr(sub_state), StringToPtr(content_type), StringToPtr(body), body.Length);
+                i = am_session_send_notify(did, StringToPtr(sub_state), StringToPtr(content_type), StringToPtr(body), Encoding.UTF8.GetByteCount(body));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1251,6 +1268,7 @@ namespace PrireRex.Amsip
                 i = am_publish_send(StringToPtr(url)
                     , StringToPtr(from), StringToPtr(proxy), StringToPtr(route)
                     , StringToPtr(eventName), StringToPtr(expires), StringToPtr(contentType), StringToPtr(body));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1275,6 +1293,7 @@ namespace PrireRex.Amsip
                 // A null media list is what makes this a session without media. The text and file
                 // transfer starters pass explicit lists to the same entry point.
                 i = am_session_start_media(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), null);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1301,6 +1320,7 @@ namespace PrireRex.Amsip
                 // outbound_proxy is passed as a managed string with default marshaling. The other
                 // three arguments use the UTF-8 pointers from StringToPtr.
                 i = am_session_start(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), outbound_proxy);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1325,6 +1345,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_session_start_with_video(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), outbound_proxy);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1422,6 +1443,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_session_play_file(did, StringToPtr(wav_file));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1446,6 +1468,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_session_hold(did, StringToPtr(wav_file));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1579,6 +1602,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_session_redirect(tid, did, code, StringToPtr(url));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1602,6 +1626,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_session_refer(did, StringToPtr(url), StringToPtr(referredBy));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1652,6 +1677,7 @@ namespace PrireRex.Amsip
         public static int SessionTurnIntoConference(int did, string conf_name)
         {
             int i = am_session_turn_into_conference(did, StringToPtr(conf_name));
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -1668,6 +1694,7 @@ namespace PrireRex.Amsip
         public static int SessionAddInConference(string identity, string url, string proxy, string outbound_proxy, string conf_name)
         {
             int i = am_session_add_in_conference(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), outbound_proxy, StringToPtr(conf_name));
+            FreePinned();
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -1690,6 +1717,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_session_record(did, StringToPtr(recfile));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1905,6 +1933,7 @@ namespace PrireRex.Amsip
                 // The same native call as the media-less start, differing only in the media list
                 // array passed.
                 i = am_session_start_media(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), new int[] { 3, 0 });
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -1981,6 +2010,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_subscription_build_initial_subscribe(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), StringToPtr(evt), StringToPtr(accept), expires, ref notify);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -2055,9 +2085,10 @@ namespace PrireRex.Amsip
             int i = -1;
             try
             {
-                // As in SessionSendNotify, the size is the character count of body, and a null
+                // As in SessionSendNotify, the size is the body's size in UTF-8 bytes, and a null
                 // body ends in the catch block with -1.
-                i = am_message_set_body(notify, StringToPtr(ctt), StringToPtr(body), body.Length);
+                i = am_message_set_body(notify, StringToPtr(ctt), StringToPtr(body), Encoding.UTF8.GetByteCount(body));
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -2128,6 +2159,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_subscription_start(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), StringToPtr(evt), StringToPtr(accept), expires);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -2152,6 +2184,7 @@ namespace PrireRex.Amsip
             try
             {
                 i = am_subscription_refresh(did, StringToPtr(evt), StringToPtr(accept), expires);
+                FreePinned();
             }
             catch (Exception ex)
             {
@@ -2498,6 +2531,7 @@ namespace PrireRex.Amsip
 			{
 				// The bool is turned into the 1 or 0 the native loop flag expects.
 				i = am_player_start(deviceId, StringToPtr(pathToWav), loop ? 1 : 0);
+				FreePinned();
 			}
 			catch (Exception ex) { ex.Log("PlayerStart"); }
 
@@ -2515,6 +2549,7 @@ namespace PrireRex.Amsip
 			{
 				// The same call as the text conversation, with a different media list array.
 				i = am_session_start_media(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), new int[] { 4, 0 });
+				FreePinned();
 			}
 			catch (Exception ex) { ex.Log("SessionStartFileTransfer"); }
 
@@ -2790,7 +2825,7 @@ namespace PrireRex.Amsip
 		{
 			int i = -1;
 			try
-			{ i = am_session_send_file(cid, did, StringToPtr(filename), StringToPtr(filename_short)); }
+			{ i = am_session_send_file(cid, did, StringToPtr(filename), StringToPtr(filename_short)); FreePinned(); }
 			catch (Exception ex) { ex.Log("SessionSendFile"); }
 
 			TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
@@ -2808,7 +2843,7 @@ namespace PrireRex.Amsip
 		{
 			int i = -1;
 			try
-			{ i = am_session_receive_file(cid, did, StringToPtr(filename)); }
+			{ i = am_session_receive_file(cid, did, StringToPtr(filename)); FreePinned(); }
 			catch (Exception ex) { ex.Log("SessionReceiveFile"); }
 
 			TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
@@ -2830,9 +2865,31 @@ namespace PrireRex.Amsip
             // pointers, and a .NET string is UTF-16.
             var bytes = System.Text.Encoding.UTF8.GetBytes(text + "\0");
             // The byte array is pinned so the garbage collector cannot move it while native code
-            // reads through the returned address. The handle itself is not returned to the caller.
+            // reads through the returned address. The handle is kept until FreePinned releases it.
             var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            if (_pinned == null)
+                _pinned = new System.Collections.Generic.List<GCHandle>();
+            _pinned.Add(handle);
             return handle.AddrOfPinnedObject();
+        }
+
+        /// <summary>
+        /// Buffers pinned by StringToPtr on this thread and not yet released.
+        /// </summary>
+        [ThreadStatic]
+        private static System.Collections.Generic.List<GCHandle> _pinned;
+
+        /// <summary>
+        /// Releases the buffers StringToPtr pinned on this thread; called once the native call that
+        /// reads them has returned.
+        /// </summary>
+        private static void FreePinned()
+        {
+            if (_pinned == null)
+                return;
+            foreach (var handle in _pinned)
+                handle.Free();
+            _pinned.Clear();
         }
 
         /// <summary>
@@ -2859,15 +2916,14 @@ namespace PrireRex.Amsip
         }
 
         /// <summary>
-        /// Trims at the first NUL so fixed-size native buffers become normal strings. A NUL at
-        /// index 0 fails the "&gt; 0" test and leaves the decoded text untrimmed.
+        /// Trims at the first NUL so fixed-size native buffers become normal strings.
         /// </summary>
         public static string GetString(byte[] array)
         {
             string ret = System.Text.Encoding.UTF8.GetString(array);
             int i = ret.IndexOf("\0");
-            // For example, "abc\0\0\0" becomes "abc", while "\0abc" is returned unchanged.
-            if (i > 0)
+            // For example, "abc\0\0\0" becomes "abc", and an empty buffer "\0\0\0" becomes "".
+            if (i >= 0)
                 ret = ret.Substring(0, i);
             return ret;
         }

@@ -11,7 +11,7 @@ namespace PrireRex.Amsip
     public delegate void VideoCallbackHandler(int pin, int width, int height, int format, int size,
         byte[] iBuffer);
 
-    public delegate void MSFilterNotifyFunc(object userdata, uint id, object arg);
+    public delegate void MSFilterNotifyFunc(IntPtr userdata, uint id, IntPtr arg);
 
     #endregion
 
@@ -61,10 +61,9 @@ namespace PrireRex.Amsip
         public uint id;
         public MSFilterNotifyFunc speex_pp_process;
         /// <summary>
-        /// An object field does not pass through plain sequential marshalling as a raw pointer, so
-        /// this struct may not marshal as written.
+        /// The native void pointer handed back to speex_pp_process.
         /// </summary>
-        public object userdata;
+        public IntPtr userdata;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]

@@ -172,8 +172,8 @@ namespace PrireRex.FileTransfer
             string filename = SipUA.GetString(fi.filename);
 
             // The native name buffer starts with a null byte until the remote side has sent the
-            // name; an empty result makes the timer poll again.
-            if (filename.Substring(0, 1) == "\0")
+            // name, which GetString turns into an empty result; that makes the timer poll again.
+            if (filename.Length == 0)
                 return string.Empty;
 
             // Only the part before the first null byte is the name; the rest is buffer padding.
