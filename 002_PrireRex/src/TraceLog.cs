@@ -86,29 +86,35 @@ namespace PrireRex
             // The loop sees the flag only after finishing its current pass, so shutdown can take
             // up to one 500 ms sleep.
             _endThread = true;
-            _msgList.Clear();
+            lock (_traceQueue)
+                _msgList.Clear();
         }
         public static void Clear()
         {
-            _msgList.Clear();
+            lock (_traceQueue)
+                _msgList.Clear();
         }
         public static List<MessageObj> GetDat(DateTime startDate, ResultLogType resultLogType)
         {
-            switch (resultLogType)
+            // Read under the writers' lock, so the history does not change while it is filtered.
+            lock (_traceQueue)
             {
-                case ResultLogType.Info:
-                    // Only entries logged strictly after startDate are returned.
-                    return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType== LogMessageType.Info);
-                case ResultLogType.Error:
-                    return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType == LogMessageType.Error);
-                case ResultLogType.ErrorPlugIn:
-                    return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType == LogMessageType.ErrorPlugIn);
-                case ResultLogType.SipTrace:
-                    return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType == LogMessageType.SipTrace);
-                default:
-                    // Used for All and any other value, so there is no type filter. CallAmsip and
-                    // ErrorAppStop entries can only be read this way.
-                    return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks);
+                switch (resultLogType)
+                {
+                    case ResultLogType.Info:
+                        // Only entries logged strictly after startDate are returned.
+                        return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType== LogMessageType.Info);
+                    case ResultLogType.Error:
+                        return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType == LogMessageType.Error);
+                    case ResultLogType.ErrorPlugIn:
+                        return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType == LogMessageType.ErrorPlugIn);
+                    case ResultLogType.SipTrace:
+                        return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks && mo.LogType == LogMessageType.SipTrace);
+                    default:
+                        // Used for All and any other value, so there is no type filter. CallAmsip and
+                        // ErrorAppStop entries can only be read this way.
+                        return _msgList.FindAll(mo => mo.LogDate.Ticks > startDate.Ticks);
+                }
             }
         }
 
@@ -237,14 +243,16 @@ namespace PrireRex
                     text = cols[2];
                 // Goes straight into the history without being written to trace output or passing
                 // the DebugMode filter.
-                _msgList.Add(new MessageObj(LogMessageType.Info, null, text, "amsip", "",new string[] { }));
+                lock (_traceQueue)
+                    _msgList.Add(new MessageObj(LogMessageType.Info, null, text, "amsip", "",new string[] { }));
             }
             else if (text.StartsWith("| ERROR"))
             {
                 string[] cols = text.Split('|');
                 if (cols.Length >= 3)
                     text = cols[2];
-                _msgList.Add(new MessageObj(LogMessageType.Error, new Exception(text), string.Empty, "amsip","",new string[] { }));
+                lock (_traceQueue)
+                    _msgList.Add(new MessageObj(LogMessageType.Error, new Exception(text), string.Empty, "amsip","",new string[] { }));
             }
 
         }

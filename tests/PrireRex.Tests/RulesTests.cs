@@ -186,6 +186,31 @@ namespace PrireRex.Tests
         }
 
         [Fact]
+        public void HistoryReadWhileItIsWrittenAndTrimmedHasNoGaps()
+        {
+            DateTime start = DateTime.Now.AddMilliseconds(-1);
+            string method = Guid.NewGuid().ToString();
+            bool done = false;
+            var writer = new Thread(() =>
+            {
+                int written = 0;
+                for (; written < 1100; written++)
+                    TraceLog.WriteLineNow(LogMessageType.Info, method, written.ToString(), null);
+                for (DateTime end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(100))
+                    for (int i = 0; i < 20; i++, written++)
+                        TraceLog.WriteLineNow(LogMessageType.Info, method, written.ToString(), null);
+                done = true;
+            }) { IsBackground = true };
+            writer.Start();
+            while (!done)
+            {
+                var numbers = TraceLog.GetDat(start, ResultLogType.Info).FindAll(m => m.MethodeName == method).ConvertAll(m => int.Parse(m.Datas[0]));
+                for (int i = 1; i < numbers.Count; i++)
+                    Assert.Equal(numbers[i - 1] + 1, numbers[i]);
+            }
+        }
+
+        [Fact]
         public void LogIsTrimmedPastItsBufferAndAppStopIsRaised()
         {
             string stopped = null;
