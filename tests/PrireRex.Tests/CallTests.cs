@@ -115,7 +115,11 @@ namespace PrireRex.Tests
         [Fact]
         public void SecondCallIsRejectedWithRejectSecondCallOrForwardedWithForwardSecondCallTo()
         {
+            AmsipHid.HookDeviceChange(PlantronicsSdk.Device.Id);
             Connected(f.Far, "202");
+            Assert.True(AmsipCalls.Hangup(Offered(Third)));
+            Assert.True(PlantronicsSdk.Device.IsInCall);
+
             int mark = f.Log.Mark, thirdMark = Third.Log.Mark;
             AmsipPhone.RejectSecondCall = true;
             try
@@ -306,11 +310,48 @@ namespace PrireRex.Tests
                 f.Log.WaitFor(mark, "AccountState main UNREGISTERED ok");
                 f.Log.WaitFor(mark, "AccountState acc204 UNREGISTERED ok");
                 f.Log.WaitFor(mark, "OwnStatus OFFLINE");
+
+                // An unregister while unregistered is dropped, and the next one still goes out.
+                AmsipPhone.Unregister();
+                System.Threading.Thread.Sleep(1000);
+                mark = f.Log.Mark;
+                AmsipPhone.Register();
+                f.Log.WaitFor(mark, "AccountState main SUCCESS ok");
+                mark = f.Log.Mark;
+                AmsipPhone.Unregister();
+                f.Log.WaitFor(mark, "AccountState main UNREGISTERED ok");
+
+                // An empty account list leaves nothing to register.
+                f.RegisterOnly();
+                for (int i = 0; i < 100 && AmsipPhone.Accounts().Length > 0; i++)
+                    System.Threading.Thread.Sleep(50);
+                Assert.Empty(AmsipPhone.Accounts());
             }
             finally
             {
                 int mark = f.Log.Mark;
                 f.RegisterOnly(f.Account("201", true));
+                f.Log.WaitFor(mark, "AccountState main SUCCESS ok");
+            }
+        }
+
+        [Fact]
+        public void InitWithoutThePbxPlugInLeavesThePhoneUninitialisedUntilAnInitFindsIt()
+        {
+            string noPlugIns = System.IO.Path.Combine(f.Settings, "no-plug-ins");
+            System.IO.Directory.CreateDirectory(noPlugIns);
+            try
+            {
+                AmsipPhone.Init(f.Settings, noPlugIns);
+                for (int i = 0; i < 100 && AmsipPhone.IsInitialized; i++)
+                    System.Threading.Thread.Sleep(50);
+                Assert.False(AmsipPhone.IsInitialized);
+            }
+            finally
+            {
+                int mark = f.Log.Mark;
+                AmsipPhone.Init(f.Settings, AppDomain.CurrentDomain.BaseDirectory);
+                AmsipPhone.Register();
                 f.Log.WaitFor(mark, "AccountState main SUCCESS ok");
             }
         }

@@ -141,8 +141,7 @@ namespace PrireRex.Phone
         }
 
         /// <summary>
-        /// OnRemotePartUpdate, OnSipNotify and OnFailure stay subscribed after this, and a second
-        /// Init would subscribe all the others twice.
+        /// Unsubscribes everything Init subscribed, so Init after this subscribes each handler once.
         /// </summary>
         public static void Dispose()
         {
@@ -155,6 +154,9 @@ namespace PrireRex.Phone
             AmsipPhone.OnCallInvite -= WrapperInstance_OnCallInvite;
             AmsipPhone.OnCallReInviteSDP -= WrapperInstance_OnCallReInviteSDP;
             AmsipPhone.OnCallActive -= AmsipPhone_OnCallActive;
+            AmsipPhone.OnRemotePartUpdate -= AmsipPhone_OnRemotePartUpdate;
+            AmsipPhone.OnSipNotify -= AmsipPhone_OnSipNotify;
+            AmsipPhone.OnFailure -= AmsipPhone_OnFailure;
             AmsipHid.OnCallAccept -= AmsipHid_OnCallAccept;
             AmsipHid.OnCallHangup -= AmsipHid_OnCallHangup;
             AmsipHid.OnCallMute -= AmsipHid_OnCallMute;
@@ -203,7 +205,7 @@ namespace PrireRex.Phone
             }
 
             if (OnCallInfo != null)
-                OnCallInfo(call.UUID, Call_Direction.INCOMING, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
+                OnCallInfo(call.UUID, call.Direction, state, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
 
             ChangeState(id, call.UUID, call.LocalPart, call.IsVideo, call.Direction, state, Call_FailureReason.NONE);
         }
@@ -520,10 +522,9 @@ namespace PrireRex.Phone
             lock (reinviteQueue)
             {
                 // Only the newest request per call and action is kept: a hold followed by an
-                // unhold before the first is sent leaves just the unhold. The list is rebuilt
-                // rather than edited in place, and the loop also locks on it, so both sides should
-                // take the field under the lock.
-                reinviteQueue = reinviteQueue.Where(r => (r.CallId != reinvite.CallId || r.Action != reinvite.Action)).ToList();
+                // unhold before the first is sent leaves just the unhold. The list is edited in
+                // place, so this method and the loop lock the same object.
+                reinviteQueue.RemoveAll(r => (r.CallId == reinvite.CallId && r.Action == reinvite.Action));
                 reinviteQueue.Add(reinvite);
                 // The event is set inside the lock, so the loop cannot reset it between the Add
                 // and the Set.
@@ -542,9 +543,10 @@ namespace PrireRex.Phone
 
         public static void VideoImpl(int id, bool enableVideo)
         {
-            // No video change is sent while unregistered or once the connected-call count has
-            // reached MaxAudioCalls, and the request is dropped rather than queued again.
-            if (!AmsipPhone.IsRegistered || GetConnectedCallsCount() >= AmsipPhone.MaxAudioCalls)
+            // No video change is sent while unregistered or once the connected-call count, this
+            // call included, is past MaxAudioCalls, and the request is dropped rather than queued
+            // again.
+            if (!AmsipPhone.IsRegistered || GetConnectedCallsCount() > AmsipPhone.MaxAudioCalls)
                 return;
             if (id <= 0)
                 return;
@@ -710,9 +712,17 @@ namespace PrireRex.Phone
                     (new Thread(repeatNumberDtmfDialing)).Start();
                 }
             }
-            // A negative ID means the SIP stack did not start the session; sounds and headset
-            // state started above are left as they are.
-            if (cid < 0) return null;
+            // A negative ID means the SIP stack did not start the session; with no connected call,
+            // the call sounds and headset state started above are ended again.
+            if (cid < 0)
+            {
+                if (GetConnectedCallsCount() == 0)
+                {
+                    AmsipHid.CallEnded();
+                    AmsipSound.EndCalls();
+                }
+                return null;
+            }
             Call call = new Call(cid, -1, -1, remotePart, "", video, Call_Direction.OUTGOING);
             if (DefaultCallType == DefaultCallType.CTI)
                 call.IsCTI = true;
@@ -864,9 +874,9 @@ namespace PrireRex.Phone
 
             if (call.IsRec) RecordingStop(call.Cid, false);
 
-            // With at most one connected call left, headset and call sounds are ended before the
+            // When no other connected call is left, headset and call sounds are ended before the
             // session stops.
-            if (GetConnectedCallsCount() <= 1)
+            if (GetConnectedCallsCount() <= (call.State == Call_State.CONNECTED ? 1 : 0))
             {
                 AmsipHid.CallEnded();
                 AmsipSound.EndCalls();
@@ -1170,7 +1180,11 @@ namespace PrireRex.Phone
                 // The stored name is joined to filePath here, while RecordingStop passes it
                 // without a folder.
                 if (call.IsRec)
+                {
                     AmsipSound.RecordingStop(call.UUID, call.Did, call.RemotePart, delete, System.IO.Path.Combine(filePath, call.RecordingFullFileName));
+                    call.IsRec = false;
+                    call.RecordingFullFileName = string.Empty;
+                }
             }
         }
 

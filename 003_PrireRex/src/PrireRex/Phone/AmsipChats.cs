@@ -151,6 +151,14 @@ namespace PrireRex.Phone
                 return false;
             }
 
+            // Other types are closed by the plug-in with that ID.
+            var corePlugIn = _corePlugInList.Find(p => p.ID == imType);
+            if (corePlugIn != null)
+            {
+                new CorePlugInClosegHandler(corePlugInClose).BeginInvoke(corePlugIn, inviteUri, null, null);
+                return true;
+            }
+
             var chat = _chatArray.FindLast(cc => cc.InviteUri == inviteUri);
             if (chat == null)
             {
@@ -166,8 +174,8 @@ namespace PrireRex.Phone
         }
 
         /// <summary>
-        /// Returns the receiver's invite URI for T140, an empty string when the message could not
-        /// be queued, and for other types an empty string after only raising OnChatMessage.
+        /// Returns the receiver's invite URI for T140, the receiver for a type a plug-in sends, and
+        /// otherwise an empty string.
         /// </summary>
         public static string SendMessage(string imType, string receiver, string message)
         {
@@ -204,6 +212,16 @@ namespace PrireRex.Phone
                     chat.MessageQueue.Enqueue(chatItem.Serialize());
                    
                 }
+                else
+                {
+                    // Other types are handed to the plug-in with that ID, which sends them.
+                    var corePlugIn = _corePlugInList.Find(p => p.ID == imType);
+                    if (corePlugIn != null)
+                    {
+                        receiverId = receiver;
+                        new CorePlugInSendMsgHandler(corePlugInSendMsg).BeginInvoke(corePlugIn, receiver, message, null, null);
+                    }
+                }
                 // Raised as an outgoing echo once queued, before the message is actually sent.
                 if (OnChatMessage != null)
                 {
@@ -227,14 +245,19 @@ namespace PrireRex.Phone
                 chat = new ChatCore(receiverAddress.InviteUri, cid, did, receiverAddress);
                 _chatArray.Add(chat);
             }
+            else
+            {
+                // A chat begun here takes the new session, so its queued messages go out on it.
+                chat.Cid = cid;
+                chat.Did = did;
+            }
 
             if (OnChatInfo != null)
                 OnChatInfo(chat.UUID, direction, Call_State.CONNECTED, receiverAddress.SipUriUser, receiverAddress.DisplayName, CHAT_TYPE_T140);
         }
 
         /// <summary>
-        /// A chat not found here is built but not added to the list, so it gets no polling and no
-        /// sending.
+        /// A chat not found here is built and added to the list, so it is polled and sent on.
         /// </summary>
         private static void AmsipPhone_OnChatEstablished(string otherPart, int cid, int did)
         {
@@ -244,6 +267,7 @@ namespace PrireRex.Phone
             if (chat == null)
             {
                 chat = new ChatCore(receiverAddress.InviteUri, cid, did, receiverAddress);
+                _chatArray.Add(chat);
             }
             // Only the dialog id is updated; the cid stays whatever the chat was made with.
             chat.Did = did;
@@ -256,9 +280,8 @@ namespace PrireRex.Phone
         {
             var receiverAddress = AmsipPhone.GetQualifiedNumber(id);
 
-            // The raw id is compared, not the qualified URI used when chats are added, so a close
-            // only matches when both forms agree.
-            var chat = _chatArray.FindLast(cc => cc.OtherPart.InviteUri == id);
+            // The qualified URI is compared, as when chats are added.
+            var chat = _chatArray.FindLast(cc => cc.OtherPart.InviteUri == receiverAddress.InviteUri);
             if (chat == null)
             {
                 return;
@@ -341,7 +364,7 @@ namespace PrireRex.Phone
                         continue;
                     }
                 }
-                catch { }
+                catch (Exception e) { e.Log("receiveMsgLoop"); }
 
                 Thread.Sleep(POLLING_INTERVAL);
             } while (!_endThread);

@@ -177,13 +177,13 @@ namespace PrireRex.Phone
 
                     string camName = SipUA.GetString(cam.name);
 
-                    // Duplicate names are skipped and card is not advanced, so the same index is
-                    // queried again on the next pass.
+                    // Duplicate names are skipped; card is advanced either way, so the next pass
+                    // asks for the next index.
                     if (lstDevices.Find(x => x.Name.Contains(camName)) == null)
                     {
                         lstDevices.Add(new Device(cam.card, (AMSIP_DEVICE_TYPE.CAMERA), camName));
-                        cam.card++;
                     }
+                    cam.card++;
                 }
             }
             catch (Exception exp)

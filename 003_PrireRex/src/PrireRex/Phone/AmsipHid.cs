@@ -221,15 +221,14 @@ namespace PrireRex.Phone
                     if (isDeviceChanged())
                     {
                         _deviceList.Clear();
-                        // The placeholder "empty_device" is always the first entry; the Add calls
-                        // below throw if two providers report the same id, which skips the change
-                        // event for that round.
+                        // The placeholder "empty_device" is always the first entry; an id reported
+                        // twice is listed once.
                         _deviceList.Add("empty_device", "");
                         foreach (var deviceProvider in _deviceProviderList)
                         {
                             foreach (var item in deviceProvider.HookDeviceList().Values)
                             {
-                                _deviceList.Add(item, item);
+                                _deviceList[item] = item;
                             }
                         }
                         if (OnHidDeviceChanged != null)
@@ -261,7 +260,8 @@ namespace PrireRex.Phone
                     {
                         if (!_deviceList.ContainsKey(deviceIdItem))
                             return true;
-                        deviceIdList.Add(deviceIdItem);
+                        if (!deviceIdList.Contains(deviceIdItem))
+                            deviceIdList.Add(deviceIdItem);
                     }
                 }
 

@@ -41,7 +41,7 @@ namespace PrireRex.Phone
 
     private static string _settingsBasePath = string.Empty;
     private static string _amsipBasePath = string.Empty;
-    private static Queue<string> _commandQueue = null;
+    private static System.Collections.Concurrent.ConcurrentQueue<string> _commandQueue = null;
     private static List<AccountInfo> _accountList = null;
     private static List<AccountInfo> _tempAccountList = null;
     private static volatile bool _isInitInProgress = false;
@@ -133,7 +133,7 @@ namespace PrireRex.Phone
     /// </summary>
     static AmsipPhone()
     {
-      _commandQueue = new Queue<string>();
+      _commandQueue = new System.Collections.Concurrent.ConcurrentQueue<string>();
       _accountList = new List<AccountInfo>();
       _tempAccountList = new List<AccountInfo>();
 
@@ -896,8 +896,8 @@ namespace PrireRex.Phone
 
     /// <summary>
     /// Runs one command only when none is in progress. IsCmdInProgress is cleared by the worker's
-    /// finally block, so a worker that never finishes stalls the queue. The queue is not
-    /// synchronised between callers and this thread.
+    /// finally block, so a worker that never finishes stalls the queue. The queue is a concurrent
+    /// one, shared by the callers' threads and this thread.
     /// </summary>
     private static void controlThread()
     {
@@ -906,7 +906,7 @@ namespace PrireRex.Phone
         if (!IsCmdInProgress && _commandQueue.Count > 0)
         {
           TraceLog.WriteLineInfo("Queue is free to execute before [Queue count:" + _commandQueue.Count.ToString());
-          string str = _commandQueue.Dequeue();
+          _commandQueue.TryDequeue(out string str);
           TraceLog.WriteLineInfo("Queue is free to execute after [Queue count:" + _commandQueue.Count.ToString());
           switch (str)
           {
@@ -946,13 +946,16 @@ namespace PrireRex.Phone
               break;
             case "unregister":
               {
-                // Unregister is dropped, not requeued, when not initialised or registered.
+                // Unregister is dropped, not requeued, when not initialised or registered; the
+                // flag is cleared then, so a later Unregister() is queued again.
                 if (IsInitialized && IsRegistered)
                 {
                   IsCmdInProgress = true;
                   TraceLog.WriteLineInfo("Exec unreg from reg [Queue count:" + _commandQueue.Count.ToString());
                   new unregisterHandler(sbegin_UnregisterAll).BeginInvoke(null, null);
                 }
+                else
+                  _isUnregisterInProgress = false;
               }
               break;
             case "events":
@@ -978,8 +981,8 @@ namespace PrireRex.Phone
     }
     /// <summary>
     /// Serialised by _thisLock. An already initialised stack is reset, not disposed. IsInitialized
-    /// is set right after the SIP stack starts, so a later plug-in or PBX failure still leaves it
-    /// true.
+    /// is set right after the SIP stack starts; a later plug-in or PBX failure clears it and stops
+    /// the stack again, so the next init starts afresh.
     /// </summary>
     private static void begin_Init()
     {
@@ -1010,6 +1013,9 @@ namespace PrireRex.Phone
         catch (Exception exc)
         {
           TraceLog.WriteLine(LogMessageType.Error, MethodBase.GetCurrentMethod().Name, Environment.StackTrace, exc);
+          IsInitialized = false;
+          if (SipUA.Initialized)
+            SipUA.Quit();
         }
         finally
         {
@@ -1039,7 +1045,7 @@ namespace PrireRex.Phone
         AmsipCTI.User = AmsipPhone.CTIUser;
         AmsipCTI.Password = AmsipPhone.CTIPwd;
 
-        // The staged list replaces the active list only when it has entries. Disabled accounts are
+        // The staged list replaces the active list; an empty one empties it. Disabled accounts are
         // skipped, only the first main flag is kept, and the first account becomes main if none
         // was marked.
         if (_tempAccountList.Count > 0)
@@ -1068,6 +1074,8 @@ namespace PrireRex.Phone
           }
 
         }
+        else
+          _accountList.Clear();
 
         int acc = 0;
         foreach (var item in _accountList)
@@ -1176,10 +1184,10 @@ namespace PrireRex.Phone
 
       if (_wrapperInstance != null)
       {
-        // This only enqueues an unregister. The wrapper is reset or disposed immediately
-        // afterwards, without waiting for it.
+        // The accounts are unregistered here and now: the wrapper is reset or disposed right
+        // afterwards, and after Dispose the control loop runs no queued command.
         if (_wrapperInstance.IsRegistered)
-          Unregister();
+          begin_UnregisterAll();
 
         _wrapperInstance.RemoveSubscriptions();
         if (reset)

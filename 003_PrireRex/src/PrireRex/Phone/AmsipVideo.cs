@@ -387,7 +387,7 @@ namespace PrireRex.Phone
             }
             setBandwidth(UpBandwidth, DownBandwidth);
 
-            SipUA.OptionSetVideoOption(25f);
+            SipUA.OptionSetVideoOption(FramesPerSecond);
 
             Device dvc = AmsipDevices.DeviceCamByName(CamDevice);
             // Falls back to the static picture entry; if that is missing too, dvc.ID throws.
