@@ -12,7 +12,7 @@ namespace PrireRex.Amsip
     /// This signature must match the native image callback exactly, field for field, because native
     /// code calls it through a raw function pointer.
     /// </summary>
-    delegate void StatusCallbackHandler(
+    delegate void ImageCallbackHandler(
            int conf_id,
            int pin,
            int width,
@@ -153,7 +153,7 @@ namespace PrireRex.Amsip
         /// the delegate, and the next frame callback would jump into freed memory. A non-null value
         /// also marks the callback as registered.
         /// </summary>
-        private static StatusCallbackHandler _myCallback = null;
+        private static ImageCallbackHandler _imageCallback = null;
 
 
         /*-------------- * INIT * ---------------*/
@@ -374,11 +374,11 @@ namespace PrireRex.Amsip
         }
 
         [DllImport("amsip.dll")]
-        private static extern int am_option_conference_set_video_option(int conf_id, int opt, StatusCallbackHandler func);
+        private static extern int am_option_conference_set_video_option(int conf_id, int opt, ImageCallbackHandler func);
 
         /// <summary>
         /// This overload takes any argument. The overload above is chosen only when a
-        /// StatusCallbackHandler is passed, so that the delegate is marshaled as a function
+        /// ImageCallbackHandler is passed, so that the delegate is marshaled as a function
         /// pointer.
         /// </summary>
         [DllImport("amsip.dll")]
@@ -403,7 +403,7 @@ namespace PrireRex.Amsip
         /// frame. Handlers receive this shared array. It is overwritten by the next frame on the
         /// same pin, and it may be longer than the frame size passed with it.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<int, byte[]> bArrays = new System.Collections.Generic.Dictionary<int, byte[]>();
+        private static System.Collections.Generic.Dictionary<int, byte[]> _frameBuffers = new System.Collections.Generic.Dictionary<int, byte[]>();
         /// <summary>
         /// This runs on the native stack's thread, not the UI thread. Exceptions are caught here so
         /// they never unwind into native code.
@@ -415,15 +415,15 @@ namespace PrireRex.Amsip
                 // A buffer grows only when a frame is larger than any seen before on that pin. For
                 // example, a 460800-byte frame after a 614400-byte one reuses the larger array,
                 // and only the first 460800 bytes are valid.
-                if (!bArrays.ContainsKey(pin) || bArrays[pin].Length < size)
-                    bArrays[pin] = new byte[size];
+                if (!_frameBuffers.ContainsKey(pin) || _frameBuffers[pin].Length < size)
+                    _frameBuffers[pin] = new byte[size];
 
                 // Native memory is copied into managed memory before handlers run, because the
                 // native buffer is only known to hold the frame during this call.
-                Marshal.Copy(buffer, bArrays[pin], 0, size);
+                Marshal.Copy(buffer, _frameBuffers[pin], 0, size);
 
                 if (OnVideoCallback != null)
-                    OnVideoCallback(pin, width, height, format, size, bArrays[pin]);
+                    OnVideoCallback(pin, width, height, format, size, _frameBuffers[pin]);
             }
             catch (Exception e)
             {
@@ -443,7 +443,7 @@ namespace PrireRex.Amsip
         /// </summary>
         public static bool OptionSetImageCallback()
         {
-            if (_myCallback != null)
+            if (_imageCallback != null)
             {
                 return false;
             }
@@ -459,8 +459,8 @@ namespace PrireRex.Amsip
                 _videoParams.mode_callback_format = 2; //YV12
                 // The delegate is stored in the static field before it is registered, so it stays
                 // reachable for as long as native code may call it.
-                _myCallback = new StatusCallbackHandler(on_video_module_new_image_cb);
-                i = am_option_conference_set_video_option(0, AMSIP_OPTION_VIDEO_SET_IMAGE_CALLBACK, _myCallback);
+                _imageCallback = new ImageCallbackHandler(on_video_module_new_image_cb);
+                i = am_option_conference_set_video_option(0, AMSIP_OPTION_VIDEO_SET_IMAGE_CALLBACK, _imageCallback);
 
                 TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                     , "->", ""
@@ -486,16 +486,16 @@ namespace PrireRex.Amsip
         /// </summary>
         public static int OptionRemoveImageCallback()
         {
-            if (_myCallback == null)
+            if (_imageCallback == null)
             {
                 return -1;
             }
 
-            _myCallback = null;
+            _imageCallback = null;
             int i = -1;
             try
             {
-                i = am_option_conference_set_video_option(0, AMSIP_OPTION_VIDEO_SET_IMAGE_CALLBACK, _myCallback);
+                i = am_option_conference_set_video_option(0, AMSIP_OPTION_VIDEO_SET_IMAGE_CALLBACK, _imageCallback);
             }
             catch (Exception ex)
             {
@@ -1932,7 +1932,7 @@ namespace PrireRex.Amsip
             {
                 // The same native call as the media-less start, differing only in the media list
                 // array passed.
-                i = am_session_start_media(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), new int[] { 3, 0 });
+                i = am_session_start_media(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), new int[] { (int)am_media_type.AMSIP_MEDIA_TEXT, (int)am_media_type.AMSIP_MEDIA_NONE });
                 FreePinned();
             }
             catch (Exception ex)
@@ -2548,7 +2548,7 @@ namespace PrireRex.Amsip
 			try
 			{
 				// The same call as the text conversation, with a different media list array.
-				i = am_session_start_media(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), new int[] { 4, 0 });
+				i = am_session_start_media(StringToPtr(identity), StringToPtr(url), StringToPtr(proxy), StringToPtr(outbound_proxy), new int[] { (int)am_media_type.AMSIP_MEDIA_UDPFTP, (int)am_media_type.AMSIP_MEDIA_NONE });
 				FreePinned();
 			}
 			catch (Exception ex) { ex.Log("SessionStartFileTransfer"); }
@@ -2608,7 +2608,7 @@ namespace PrireRex.Amsip
         /// side keeps its state in it across calls. HidHooksStart fills it before the others use
         /// it.
         /// </summary>
-        private static hid_hooks _ahHooks = new hid_hooks();
+        private static hid_hooks _hidHooks = new hid_hooks();
 
         /// <summary>
         /// On .NET Framework 4 and later, a catch block does not receive corrupted-state exceptions
@@ -2621,7 +2621,7 @@ namespace PrireRex.Amsip
             int i = -1;
             try
             {
-                i = hid_hooks_get_events(ref _ahHooks);
+                i = hid_hooks_get_events(ref _hidHooks);
             }
             catch (Exception e) { e.Log("HidHooksGetEvents"); }
 
@@ -2634,12 +2634,12 @@ namespace PrireRex.Amsip
         /// </summary>
         public static int HidHooksStart()
         {
-            return hid_hooks_start(ref _ahHooks);
+            return hid_hooks_start(ref _hidHooks);
         }
 
         public static int HidHooksStop()
         {
-            int i = hid_hooks_stop(ref _ahHooks);
+            int i = hid_hooks_stop(ref _hidHooks);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", "", ""
@@ -2650,7 +2650,7 @@ namespace PrireRex.Amsip
 
         public static int HidHookGetAudioEnabled()
         {
-            int i = hid_hooks_get_audioenabled(ref _ahHooks);
+            int i = hid_hooks_get_audioenabled(ref _hidHooks);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -2664,7 +2664,7 @@ namespace PrireRex.Amsip
 
         public static int HidHooksGetMute()
         {
-            int i = hid_hooks_get_mute(ref _ahHooks);
+            int i = hid_hooks_get_mute(ref _hidHooks);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -2675,7 +2675,7 @@ namespace PrireRex.Amsip
 
         public static int HidHooksSetAudioEnabled(int enabled)
         {
-            int i = hid_hooks_set_audioenabled(ref _ahHooks, enabled);
+            int i = hid_hooks_set_audioenabled(ref _hidHooks, enabled);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -2687,7 +2687,7 @@ namespace PrireRex.Amsip
 
         public static int HidHooksSetPresenceIndicator(int color)
         {
-            int i = hid_hooks_set_presence_indicator(ref _ahHooks, color);
+            int i = hid_hooks_set_presence_indicator(ref _hidHooks, color);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -2703,7 +2703,7 @@ namespace PrireRex.Amsip
             try
             {
 
-                i = hid_hooks_set_ringer(ref _ahHooks, enable);
+                i = hid_hooks_set_ringer(ref _hidHooks, enable);
             }
             catch (Exception ex) { ex.Log("HidHooksSetRinger"); }
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
@@ -2715,7 +2715,7 @@ namespace PrireRex.Amsip
 
         public static int HidHooksSetMute(int enable)
         {
-            int i = hid_hooks_set_mute(ref _ahHooks, enable);
+            int i = hid_hooks_set_mute(ref _hidHooks, enable);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -2726,7 +2726,7 @@ namespace PrireRex.Amsip
 
         public static int HidHooksSetMessageWaiting(int enable)
         {
-            int i = hid_hooks_set_messagewaiting(ref _ahHooks, enable);
+            int i = hid_hooks_set_messagewaiting(ref _hidHooks, enable);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -2737,7 +2737,7 @@ namespace PrireRex.Amsip
 
         public static int HidHooksSetSendcalls(int enable)
         {
-            int i = hid_hooks_set_sendcalls(ref _ahHooks, enable);
+            int i = hid_hooks_set_sendcalls(ref _hidHooks, enable);
 
             TraceLog.WriteLine(i >= 0 ? LogMessageType.Debug : LogMessageType.Error
                 , "->", ""
@@ -2896,9 +2896,8 @@ namespace PrireRex.Amsip
         /// Scans for the first zero byte to find the length. ReadByte returns an unsigned byte, so
         /// "&gt; 0" stops only at 0.
         /// </summary>
-        public static string PtrToString(IntPtr _ptr)
+        public static string PtrToString(IntPtr ptr)
         {
-            IntPtr ptr = _ptr;
             /* Find the length of the string */
             int len = 0;
             while(Marshal.ReadByte(ptr, len) > 0)
