@@ -42,8 +42,7 @@ namespace PrireRex.Phone
 
 
 
-                System.Net.HttpWebRequest request;
-                request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
 
                 request.ContentType = "text/xml";
                 request.Method = "POST";

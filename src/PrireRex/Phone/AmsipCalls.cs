@@ -708,7 +708,7 @@ namespace PrireRex.Phone
                 if (repeatNumber && !_isRepeatDialingUsed && !string.IsNullOrEmpty(_repeatDtmfNumber))
                 {
                     _isRepeatDialingUsed = true;
-                    _repeadCid = cid;
+                    _repeatCid = cid;
                     (new Thread(repeatNumberDtmfDialing)).Start();
                 }
             }
@@ -764,12 +764,12 @@ namespace PrireRex.Phone
             {
                 // For audio-only answers, video offers are turned away before sending 200.
                 SipUA.SessionRejectVideo(call.Did, 1);
-                SipUA.SessionAnswer(call.Tid, call.Did, 200, 1);
+                SipUA.SessionAnswer(call.Tid, call.Did, SipUA.SIP_CODE_OK, 1);
             }
             else
             {
                 SipUA.SessionRejectVideo(call.Did, 0);
-                SipUA.SessionAnswerWithVideo(call.Tid, call.Did, 200, 1, 1);
+                SipUA.SessionAnswerWithVideo(call.Tid, call.Did, SipUA.SIP_CODE_OK, 1, 1);
             }
             call.State = Call_State.CONNECTED;
 
@@ -886,7 +886,7 @@ namespace PrireRex.Phone
             if (call.State == Call_State.ALERTING)
                 SipUA.SessionAnswer(call.Tid, call.Did, AmsipPhone.PBXCodeInt("RejectCode"), 0);
             else
-                SipUA.SessionStop(call.Cid, call.Did, 200);
+                SipUA.SessionStop(call.Cid, call.Did, SipUA.SIP_CODE_OK);
 
             if (OnCallInfo != null)
                 OnCallInfo(call.UUID, call.Direction, Call_State.DISCONNECTED, call.RemotePart.SipUriUser, call.RemotePart.DisplayName, call.LocalPart, call.IsMedia);
@@ -1064,7 +1064,7 @@ namespace PrireRex.Phone
 
         private static bool _isRepeatDialingUsed = false;
         private static string _repeatDtmfNumber = string.Empty;
-        private static int _repeadCid = -1;
+        private static int _repeatCid = -1;
         /// <summary>
         /// Runs on its own thread. ',' waits 1 s, '$' hangs up the call, and any other character is
         /// sent as a tone with 200 ms after it.
@@ -1079,11 +1079,11 @@ namespace PrireRex.Phone
                 }
                 else if (c.ToString() == "$")
                 {
-                    Hangup(_repeadCid);
+                    Hangup(_repeatCid);
                 }
                 else
                 {
-                    SendDtmf(_repeadCid, c);
+                    SendDtmf(_repeatCid, c);
                     Thread.Sleep(200);
                 }
             }
@@ -1161,7 +1161,7 @@ namespace PrireRex.Phone
             if (!_callList.Contains(call))
                 return false;
 
-            bool call1 = _callList.Remove(call);
+            bool removed = _callList.Remove(call);
 
             if (OnCallOpenCalls != null)
                 OnCallOpenCalls(_callList.Count);
@@ -1170,7 +1170,7 @@ namespace PrireRex.Phone
             {
                 AmsipHid.CallEnded();
             }
-            return call1;
+            return removed;
         }
 
         internal static void stopRecordingAllCalls(string filePath, bool delete)
@@ -1312,11 +1312,11 @@ namespace PrireRex.Phone
 
         public static bool VideoConnected(int did)
         {
-            var bwstat = new PrireRex.Amsip.am_bandwidth_stats();
+            var bwstat = new am_bandwidth_stats();
 
             int ret = SipUA.SessionGetVideoBandwidth(did, ref bwstat);
             // A result of -1 or -3 means no video stream is counted as connected.
-            return ((ret != -1) && (ret != -3)) ? true : false;
+            return (ret != -1) && (ret != -3);
         }
     }
 }

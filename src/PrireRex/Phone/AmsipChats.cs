@@ -38,7 +38,7 @@ namespace PrireRex.Phone
         private delegate void CorePlugInInitHandler(IAmsipPlugIn corePlugIn);
         private delegate void CorePlugInDisposeHandler(IAmsipPlugIn corePlugIn);
         private delegate void CorePlugInSendMsgHandler(IAmsipPlugIn corePlugIn, string receiverId, string message);
-        private delegate void CorePlugInClosegHandler(IAmsipPlugIn corePlugIn, string receiverId);
+        private delegate void CorePlugInCloseHandler(IAmsipPlugIn corePlugIn, string receiverId);
 
         /// <summary>
         /// Plug-ins are found once, from CorePlugIns\PrireRex.Core.*.dll beside the executable, each
@@ -155,7 +155,7 @@ namespace PrireRex.Phone
             var corePlugIn = _corePlugInList.Find(p => p.ID == imType);
             if (corePlugIn != null)
             {
-                new CorePlugInClosegHandler(corePlugInClose).BeginInvoke(corePlugIn, inviteUri, null, null);
+                new CorePlugInCloseHandler(corePlugInClose).BeginInvoke(corePlugIn, inviteUri, null, null);
                 return true;
             }
 
@@ -167,7 +167,7 @@ namespace PrireRex.Phone
 
             if (imType == CHAT_TYPE_T140)
             {
-                SipUA.SessionStop(chat.Cid, chat.Did, 200);
+                SipUA.SessionStop(chat.Cid, chat.Did, SipUA.SIP_CODE_OK);
             }
 
             return true;
@@ -304,11 +304,11 @@ namespace PrireRex.Phone
             if (message.Length == 0)
                 return false;
 
-            var tidwrite = Encoding.UTF8.GetBytes(message + "\n");
-            var gchTidWrite = GCHandle.Alloc(tidwrite, GCHandleType.Pinned);
-            var t140 = new MST140Block(tidwrite.Length, gchTidWrite.AddrOfPinnedObject());
+            var textBytes = Encoding.UTF8.GetBytes(message + "\n");
+            var textHandle = GCHandle.Alloc(textBytes, GCHandleType.Pinned);
+            var t140 = new MST140Block(textBytes.Length, textHandle.AddrOfPinnedObject());
             int ret = SipUA.SessionSendText(did, ref t140);
-            gchTidWrite.Free();
+            textHandle.Free();
             if (ret < 0)
                 return false;
             return true;
@@ -419,8 +419,7 @@ namespace PrireRex.Phone
             if (!AmsipPhone.IsRegistered)
                 return false;
 
-            MST140Block t140;
-            t140 = new MST140Block();
+            MST140Block t140 = new MST140Block();
             if (SipUA.SessionGetText(did, ref t140) < 0)
                 return false;
 

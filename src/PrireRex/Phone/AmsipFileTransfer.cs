@@ -98,7 +98,7 @@ namespace PrireRex.Phone
             transfer.OnInitFileTransfer += t => { if (OnFileTransferOffered != null) OnFileTransferOffered(t); };
             transfer.OnCompleteFileTransfer += t => remove(t.Cid);
             add(transfer);
-            SipUA.SessionAnswer(tid, did, 200, 1);
+            SipUA.SessionAnswer(tid, did, SipUA.SIP_CODE_OK, 1);
         }
 
         private static void AmsipPhone_OnFileTransferReceiveStart(int cid)

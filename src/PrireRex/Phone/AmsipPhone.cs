@@ -952,7 +952,7 @@ namespace PrireRex.Phone
                 {
                   IsCmdInProgress = true;
                   TraceLog.WriteLineInfo("Exec unreg from reg [Queue count:" + _commandQueue.Count.ToString());
-                  new unregisterHandler(sbegin_UnregisterAll).BeginInvoke(null, null);
+                  new unregisterHandler(begin_UnregisterAllFromQueue).BeginInvoke(null, null);
                 }
                 else
                   _isUnregisterInProgress = false;
@@ -1129,7 +1129,7 @@ namespace PrireRex.Phone
     /// Queue entry point. Clears the command slot, which begin_UnregisterAll does not do on its
     /// own.
     /// </summary>
-    private static void sbegin_UnregisterAll()
+    private static void begin_UnregisterAllFromQueue()
     {
       begin_UnregisterAll();
       IsCmdInProgress = false;

@@ -291,7 +291,7 @@ namespace PrireRex.Phone
             DownBandwidth = 128;
             // Runs the CamDevice setter, which queues a ReInit; runReInit returns at once because
             // no callback is registered yet.
-            CamDevice = CAMERA_STATIC_PICTURE.ToString();
+            CamDevice = CAMERA_STATIC_PICTURE;
         }
         #endregion constructor
 
@@ -327,7 +327,7 @@ namespace PrireRex.Phone
                     {
                         foreach (Device dev in CameraDevices)
                         {
-                            if (dev.Name != CAMERA_STATIC_PICTURE.ToString())
+                            if (dev.Name != CAMERA_STATIC_PICTURE)
                             {
                                 CamDevice = dev.Name;
                                 break;
@@ -393,7 +393,7 @@ namespace PrireRex.Phone
             // Falls back to the static picture entry; if that is missing too, dvc.ID throws.
             if (dvc == null)
             {
-                dvc = AmsipDevices.DeviceCamByName(CAMERA_STATIC_PICTURE.ToString());
+                dvc = AmsipDevices.DeviceCamByName(CAMERA_STATIC_PICTURE);
             }
 
             SipUA.OptionSelectCamera(dvc.ID);
