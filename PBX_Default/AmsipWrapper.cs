@@ -115,7 +115,7 @@ namespace PrireRex.PBX
         public void Start(bool keepAlive, string protocol, int listeningPort, int portFrom, int dscp, string stunServer,
             bool enablePrack, bool srtp, int dnsMode, bool isSubscriptionEnabled = true, string acmeIP = "",
             string acmePort = "", string acmeProtocol = "", string acmeProxyIP = "", string acmeProxyPort = "",
-            string amceProxyUser = "", string acmeProxyPwd = "")
+            string acmeProxyUser = "", string acmeProxyPwd = "")
         {
             _isSubscriptionEnabled = isSubscriptionEnabled;
             if (SipUA.NetworkStart(protocol, listeningPort) < 0)

@@ -81,7 +81,7 @@ namespace PrireRex.PBX
             string acmeProtocol = "",
             string acmeProxyIP = "",
             string acmeProxyPort = "",
-            string amceProxyUser = "",
+            string acmeProxyUser = "",
             string acmeProxyPwd = ""
         );
 
