@@ -1132,20 +1132,20 @@ namespace PrireRex.Phone
         {
             if (_incCalls.Count == 0)
                 return null;
-            foreach (Call call1 in _incCalls)
+            foreach (Call call in _incCalls)
             {
                 // An ID of -1 takes the first incoming call still being offered. The method
                 // returns straight after Remove, so the foreach never reads on after the list has
                 // changed.
-                if (id == -1 && call1.State == Call_State.ALERTING)
+                if (id == -1 && call.State == Call_State.ALERTING)
                 {
-                    _incCalls.Remove(call1);
-                    return call1;
+                    _incCalls.Remove(call);
+                    return call;
                 }
-                else if (call1.Cid == id)
+                else if (call.Cid == id)
                 {
-                    _incCalls.Remove(call1);
-                    return call1;
+                    _incCalls.Remove(call);
+                    return call;
                 }
             }
             return null;
